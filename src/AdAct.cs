@@ -1,0 +1,2 @@
+// How a measurement response moves the route.
+internal enum AdAct { None, GoDirect, Return, ToTcp }

@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+// По двум последним журналам сервера (log-*.clef) запоминает для каждого pid режим
+// orders/proxy; при каждом чтении разбирается только дописанное с прошлого раза.
+class ClefReader {
+    readonly Dictionary<string, long> off = new Dictionary<string, long>();   // файл -> с какого смещения читать дальше
+    readonly Dictionary<int, string> mode = new Dictionary<int, string>();    // pid -> orders|proxy
+
+    // pids — работающие терминалы; orders важнее proxy
+    public string Read(string dir, System.Collections.Generic.ICollection<int> pids) {
+        if (pids == null || pids.Count == 0) return null;
+        try {
+            if (!Directory.Exists(dir)) return null;
+            var fs = new List<string>(Directory.GetFiles(dir, "log-*.clef"));
+            fs.Sort(StringComparer.OrdinalIgnoreCase);       // новее — позже
+            for (int i = Math.Max(0, fs.Count - 2); i < fs.Count; i++) {
+                string p = fs[i];
+                long o; if (!off.TryGetValue(p, out o)) o = 0;
+                using (FileStream s = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
+                    if (s.Length < o) o = 0;                  // файл пересоздали: читаем с начала
+                    if (s.Length == o) continue;
+                    s.Seek(o, SeekOrigin.Begin);
+                    var rd = new StreamReader(s, Encoding.UTF8);
+                    string line;
+                    while ((line = rd.ReadLine()) != null) {
+                        int pipe;
+                        string m = Terminals.VatagaLine(line, out pipe);
+                        if (m != null && pipe > 0) {
+                            mode[pipe] = m;
+                        }
+                    }
+                    off[p] = s.Position;
+                }
+            }
+        } catch { }
+        string proxy = null;
+        foreach (int pid in pids) {
+            string m;
+            if (mode.TryGetValue(pid, out m)) {
+                if (m == "orders") return "orders";
+                proxy = m;
+            }
+        }
+        return proxy;
+    }
+}
