@@ -205,7 +205,7 @@ internal static class EmailAuth
     {
         // Returns an empty string, not null.
         if (!codeSent) return "";
-        return L.Fmt("lf_code_sent", en, mail ?? "");
+        return L.Fmt("lf_code_sent", en, new object[] { mail ?? "" });
     }
 
     //  Сообщение «код не отправлен»: текст сервера, если он есть.

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-namespace DalroTec {
 // Экран входа.
 internal partial class MainForm {
     private void BuildLogin() {
@@ -674,10 +673,9 @@ internal partial class MainForm {
         foreach (TermInfo ti in terms) {
             // At most eight terminals are reported, and only those with a slug and a state other
             // than None.
-            if (ti.Slug != null && ti.State != TermState.None && c.Terms.Count < 8)
+            if (ti.Slug != null && ti.State != TermState.NotRunning && c.Terms.Count < 8)
                 c.Terms.Add(ti.Id + ":" + ti.State.ToString().ToLowerInvariant());
         }
         return c;
     }
-}
 }
