@@ -47,7 +47,7 @@ internal static class EmailAuth
     //  Три документа согласия: ссылки сервера, если они на своём сайте, иначе ссылки по умолчанию.
     public static string[] ConsentLinks(object resp, bool en)
     {
-        string l = "https://dalrotec.example/" + (en ? "en/" : "");
+        string l = "https://dalrotec.com/" + (en ? "en/" : "");
         string[] r = new string[3] { l + "terms/", l + "privacy/", l + "consent/" };
         string[] keys = new string[3] { "terms", "privacy", "consent" };
         for (int i = 0; i < 3; i++)
@@ -55,7 +55,7 @@ internal static class EmailAuth
             string s = Safe.Url(Json.Get(resp, keys[i]) as string);
             // Prefix compared with its trailing slash, so only these exact hosts count. A missing
             // or non-string value keeps the default.
-            if (s != null && (s.StartsWith("https://dalrotec.example/", StringComparison.Ordinal) || s.StartsWith("https://www.dalrotec.example/", StringComparison.Ordinal)))
+            if (s != null && (s.StartsWith("https://dalrotec.com/", StringComparison.Ordinal) || s.StartsWith("https://www.dalrotec.com/", StringComparison.Ordinal)))
                 r[i] = s;
         }
         return r;

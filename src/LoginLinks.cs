@@ -9,7 +9,7 @@ internal static class LoginLinks
     /// Anchored with \A and \z: exact scheme, host, path and a 16–64 char app id, with nothing
     /// after it.
     /// </summary>
-    static readonly Regex SiteRe = new Regex(@"\Ahttps://(dalrotec\.example|www\.dalrotec\.example)/account/\?app=([A-Za-z0-9_-]{16,64})\z");
+    static readonly Regex SiteRe = new Regex(@"\Ahttps://(dalrotec\.com|www\.dalrotec\.com)/account/\?app=([A-Za-z0-9_-]{16,64})\z");
 
     //  mode — "google" или "email"; en — английская версия сайта.
     public static string Site(string serverSite, string mode, bool en)

@@ -367,8 +367,8 @@ internal partial class MainForm : Form, IMessageFilter {
             bool site = NoticeRules.SiteAccount(me);
             // The fallback link depends on the code: setup page for update_app, pay page for
             // trial_device, otherwise the site account page or the bot.
-            string fallback = cerr == "update_app" ? (L.En ? "https://dalrotec.example/en/setup/" : "https://dalrotec.example/setup/")
-                              : cerr == "trial_device" ? (L.En ? "https://dalrotec.example/en/pay/" : "https://dalrotec.example/pay/")
+            string fallback = cerr == "update_app" ? (L.En ? "https://dalrotec.com/en/setup/" : "https://dalrotec.com/setup/")
+                              : cerr == "trial_device" ? (L.En ? "https://dalrotec.com/en/pay/" : "https://dalrotec.com/pay/")
                               : site ? SiteUrl("account/") : "https://t.me/dalrotecbot";
             renewUrl = Safe.Url(renew) ?? fallback;
             if (cerr != null) blocked = false;
@@ -461,8 +461,8 @@ internal partial class MainForm : Form, IMessageFilter {
                 } else if (r.ErrCode == "trial_device" || r.ErrCode == "update_app") { // проба не выдана
                     bool upd = r.ErrCode == "update_app";
                     accessCode = r.ErrCode; accessText = upd ? null : r.Text;
-                    renewUrl = Safe.Url(renew) ?? (upd ? (L.En ? "https://dalrotec.example/en/setup/" : "https://dalrotec.example/setup/")
-                                                       : (L.En ? "https://dalrotec.example/en/pay/" : "https://dalrotec.example/pay/"));
+                    renewUrl = Safe.Url(renew) ?? (upd ? (L.En ? "https://dalrotec.com/en/setup/" : "https://dalrotec.com/setup/")
+                                                       : (L.En ? "https://dalrotec.com/en/pay/" : "https://dalrotec.com/pay/"));
                     if (upd) Notify(new Msg("b_update_app"), new Msg("b_update_app_text"), ToolTipIcon.Warning);
                     else Notify(new Msg("b_trial_device"), new Msg("b_trial_device_text"), ToolTipIcon.Warning);
                 } else {

@@ -247,7 +247,7 @@ partial class MainForm {
         } else if (updStage == "downloading") {
             text = L.F("n_downloading", ver);
         } else if (updStage == "error") {
-            text = L.F("n_dl_failed", ver, updErr ?? "?");
+            text = L.F("n_dl_failed", ver, (object)updErr ?? "?");
             act = () => { updStage = null; StartUpdate(true); };
             btn = L.T("n_retry"); bad = true;
         } else if (updStage == "dry") {

@@ -85,7 +85,7 @@ static class Terminals {
     /// A null slug gives the base setup page.
     /// </summary>
     public static string SetupUrl(string slug) {
-        string b = L.En ? "https://dalrotec.example/en/setup/" : "https://dalrotec.example/setup/";
+        string b = L.En ? "https://dalrotec.com/en/setup/" : "https://dalrotec.com/setup/";
         if (slug != null) return b + slug + "/";
         return b;
     }

@@ -511,7 +511,7 @@ internal partial class MainForm {
     // «Забыли пароль?» — сброс пароля на сайте.
     private void LoginFormForgot() {
         Log.W("вход по почте: «Забыли пароль?» — сброс пароля на сайте");
-        OpenUrl(L.En ? "https://site.example/en/account/" : "https://site.example/account/");
+        OpenUrl(L.En ? "https://dalrotec.com/en/account/" : "https://dalrotec.com/account/");
     }
 
     // Ответ формы на ветке Post.
