@@ -48,7 +48,7 @@ public class ProgramTests
         }
         finally
         {
-            term.Kill();
+            try { term.Kill(); } catch (InvalidOperationException) { } // it ends itself once the connection closes
             listener.Stop();
             Directory.Delete(dir, true);
         }
