@@ -251,7 +251,7 @@ public class ApiTests
             Assert.Equal(0, once.Code);
             Assert.False(once.Unsent);
             Assert.Equal("e_no_answer", Api.UiError(once).Key);
-            Assert.Equal(1, Regex.Matches(s.Log(), "POST /api/app/report").Count);
+            Assert.Single(Regex.Matches(s.Log(), "POST /api/app/report"));
             Assert.Equal(0, Api.Req("POST", "/api/app/logout", D(), tok, 700).Code);
             Assert.Equal(2, Regex.Matches(s.Log(), "POST /api/app/logout").Count);
             s.Test("down", D("mode", ""));
