@@ -13,7 +13,7 @@ GET /download/NAME serves --download-dir/NAME. Python 3 stdlib only.
 import argparse, base64, hashlib, json, os, re, secrets, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-SITE = "https://dalrotec.example"   # the site host the program's links are built on
+SITE = "https://dalrotec.com"   # the site host the program's links are built on (Safe.Url accepts only it)
 TRIAL_DAYS, RESEND_SEC, CHECK_SEC, LOGIN_SEC, EVERY = 3, 60, 60, 600, 900
 
 lock = threading.RLock()
