@@ -268,7 +268,7 @@ static class Engine
     class Hy2 : Stream
     {
         readonly UdpClient u;
-        uint sendSeq, recvSeq;
+        uint sendSeq, recvSeq, acked;
         byte[] pend = new byte[0];
         int pos;
         bool done;
@@ -308,9 +308,12 @@ static class Engine
                 IPEndPoint ep = null;
                 byte[] r = u.Receive(ref ep);
                 if (r.Length == 0 || r[0] == 'C') { done = true; return 0; }
-                if (r[0] != 'D' || r.Length < 5) continue;
+                if (r.Length < 5) continue;
                 uint seq = (uint)(r[1] << 24 | r[2] << 16 | r[3] << 8 | r[4]);
+                if (r[0] == 'A') { lock (this) { acked = seq + 1; Monitor.PulseAll(this); } continue; }
+                if (r[0] != 'D') continue;
                 if (seq != recvSeq++) throw new IOException("UDP datagram lost");
+                if (seq % 8 == 7) Send((byte)'A', new byte[] { r[1], r[2], r[3], r[4] });
                 pend = r; pos = 5;
             }
             int n = Math.Min(cnt, pend.Length - pos);
@@ -321,9 +324,12 @@ static class Engine
 
         public override void Write(byte[] buf, int off, int cnt)
         {
-            for (int i = 0; i < cnt; i += 8192)
+            for (int i = 0; i < cnt; i += 4096)
             {
-                int n = Math.Min(8192, cnt - i);
+                lock (this)
+                    while (sendSeq - acked >= 16)
+                        if (done || !Monitor.Wait(this, 5000)) throw new IOException("UDP: no acknowledgement");
+                int n = Math.Min(4096, cnt - i);
                 var d = new byte[4 + n];
                 d[0] = (byte)(sendSeq >> 24); d[1] = (byte)(sendSeq >> 16); d[2] = (byte)(sendSeq >> 8); d[3] = (byte)sendSeq;
                 sendSeq++;

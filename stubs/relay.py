@@ -6,6 +6,7 @@
                   then the bytes both ways to the target.
 --hy2 HOST:PORT   the UDP (hysteria2) entry that sing-box.exe reaches: datagrams b"O" + password +
                   b"\\n" + host:port (open), b"K" (opened), b"E" + why, b"D" + seq (4 bytes) + data,
+                  b"A" + seq (received up to seq; every 8th datagram; at most 16 unacknowledged),
                   b"C" (closed); one session per client address.
 --fapi HOST:PORT  fapi.binance.com: TLS with stubs/fapi.pem, GET /fapi/v1/ping and /fapi/v1/time.
 --password P      the password the entries accept (without it: any); the methods are Safe.Methods.
@@ -81,15 +82,18 @@ def serve_hy2(hp, password):
     u = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
     u.bind(addr(hp))
     log("udp (hysteria2) entry on", hp)
-    sessions = {}  # client address -> [tcp socket, next expected seq]
+    sessions = {}  # client address -> [tcp socket, next expected seq, acknowledged seq, condition]
 
-    def back(peer, t):
+    def back(peer, t, s):
         seq = 0
         try:
             while True:
-                d = t.recv(8192)
+                d = t.recv(4096)
                 if not d:
                     break
+                with s[3]:
+                    if not s[3].wait_for(lambda: seq - s[2] < 16 or peer not in sessions, 5) or peer not in sessions:
+                        break
                 u.sendto(b"D" + struct.pack(">I", seq) + d, peer)
                 seq += 1
         except OSError:
@@ -111,9 +115,9 @@ def serve_hy2(hp, password):
             except (OSError, ValueError) as e:
                 u.sendto(b"E" + str(e).encode(), peer)
                 continue
-            sessions[peer] = [t, 0]
+            sessions[peer] = s = [t, 0, 0, threading.Condition()]
             u.sendto(b"K", peer)
-            threading.Thread(target=back, args=(peer, t), daemon=True).start()
+            threading.Thread(target=back, args=(peer, t, s), daemon=True).start()
         elif kind == b"D" and s:
             seq = struct.unpack(">I", body[:4])[0]
             if seq != s[1]:  # a lost datagram: the stream is broken, close it
@@ -122,10 +126,16 @@ def serve_hy2(hp, password):
                 u.sendto(b"C", peer)
                 continue
             s[1] += 1
+            if seq % 8 == 7:
+                u.sendto(b"A" + body[:4], peer)
             try:
                 s[0].sendall(body[4:])
             except OSError:
                 pass
+        elif kind == b"A" and s:
+            with s[3]:
+                s[2] = struct.unpack(">I", body[:4])[0] + 1
+                s[3].notify()
         elif kind == b"C" and s:
             sessions.pop(peer, None)
             try:
