@@ -32,6 +32,7 @@ public class ProgramTests
         string fake = Path.Combine(dir, "CScalp");
         Run("cp", "/bin/bash \"" + fake + "\"");
         var listener = new TcpListener(IPAddress.Loopback, 1097);
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
         var term = Process.Start(new ProcessStartInfo(fake, "-c 'exec 3<>/dev/tcp/127.0.0.1/1097; read -t 30 -u 3'") { UseShellExecute = false });
         try
