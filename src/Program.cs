@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 
 // Точка входа: режимы командной строки (печать в stdout, код 0 — всё прошло) и обычный запуск.
@@ -25,6 +26,28 @@ static class Program
         {
             Console.Write(AutoDirect.SelfTest(out ok));
             return ok ? 0 : 1;
+        }
+        // Обычный запуск: одна копия на папку данных; вторая показывает окно первой.
+        System.IO.Directory.CreateDirectory(Opt.DataDir);
+        Settings st = Settings.Load();
+        L.Use(st.Lang);
+        bool first;
+        using (new Mutex(true, Opt.MutexName, out first))
+        {
+            if (!first)
+            {
+                EventWaitHandle show;
+                bool shown = EventWaitHandle.TryOpenExisting(Opt.ShowEvent, out show) && show.Set();
+                Log.W("вторая копия: " + (shown ? "показано окно первой" : "первая не ответила") + " — выходим");
+                if (!shown && !Opt.QuietUi) MessageBox.Show(L.T("already_running"), "DalroTec", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return 0;
+            }
+            Application.EnableVisualStyles();
+            var form = new MainForm(st);
+            form.WatchEvents();
+            // --tray: окно не показываем, только значок у часов
+            if (!Opt.Tray) form.Show();
+            Application.Run();
         }
         return 0;
     }

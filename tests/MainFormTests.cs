@@ -1,0 +1,275 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// The window's jobs, one test a job: the real MainForm (Opt.QuietUi) under Xvfb against the server
+// stand-in, controls found by their Name, private state read by reflection.
+public class MainFormTests : IDisposable
+{
+    readonly ServerStandIn srv = new ServerStandIn();
+    readonly string dir = Path.Combine(Path.GetTempPath(), "dt-win-" + Guid.NewGuid().ToString("N"));
+    MainForm f;
+
+    public MainFormTests()
+    {
+        Directory.CreateDirectory(dir);
+        Opt.Parse(new[] { "--data-dir", dir, "--api", srv.Url });
+        Opt.QuietUi = true;
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"auto_start\": false, \"auto_update\": false}");
+    }
+
+    public void Dispose()
+    {
+        if (f != null) { Call("Shutdown"); f.Dispose(); }
+        srv.Dispose();
+        try { Directory.Delete(dir, true); } catch (Exception) { }
+    }
+
+    void Open()
+    {
+        f = new MainForm(Settings.Load());
+        f.Show();
+        Pump();
+    }
+
+    static void Pump() { for (int i = 0; i < 5; i++) { Application.DoEvents(); Thread.Sleep(10); } }
+
+    void Until(Func<bool> ok, string what, int sec = 20)
+    {
+        DateTime end = DateTime.Now.AddSeconds(sec);
+        while (!ok())
+        {
+            if (DateTime.Now > end) throw new Exception("не дождались: " + what + "\n" + string.Join("\n", Log.Tail(25)));
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    T Get<T>(string name) where T : Control { return f.Controls.Find(name, true).OfType<T>().First(); }
+    T Field<T>(string name) { return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
+    object Call(string name) { return typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(f, null); }
+    string View { get { return Field<string>("view"); } }
+    string Token { get { return Field<string>("token"); } }
+
+    void Click(string name) { Click(Get<Control>(name)); }
+    static void Click(Control c)
+    {
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+        Pump();
+    }
+    void Put(string name, string text) { Get<TextBox>(name).Text = text; }
+
+    string Code(string email)
+    {
+        MatchCollection m = Regex.Matches(srv.Log(), "почта для " + Regex.Escape(email) + ": код (\\d{6})");
+        return m.Count > 0 ? m[m.Count - 1].Groups[1].Value : null;
+    }
+
+    // A verified e-mail account made through the program's own Api, as another computer would: its device token.
+    string Account(string email)
+    {
+        var body = new Dictionary<string, object> { { "email", email }, { "password", "password1" }, { "password2", "password1" }, { "consent", true } };
+        Assert.Equal(200, Api.Req("POST", "/api/app/register", body, null, 5000).Code);
+        HttpRes r = Api.Req("POST", "/api/app/email/verify", new Dictionary<string, object> { { "email", email }, { "code", Code(email) } }, null, 5000);
+        return Json.Str(r.Json, "device_token");
+    }
+
+    // Signed in on this computer with the token of a fresh account, paid for the given days.
+    void SignedIn(string email, double days)
+    {
+        string tok = Account(email);
+        srv.Test("paid", new Dictionary<string, object> { { "user", email }, { "days", days } });
+        Store.SaveToken(tok);
+    }
+
+    string NoticeText { get { return Field<NoticeBox>("notice").Tag as string; } }
+
+    [Fact]
+    public void LoginScreenThenRegistrationWithBothConsentsAndTheCodeThenTheTrial()
+    {
+        Open();
+        Assert.Equal("login", View);
+        foreach (var b in new[] { "login_tg", "login_google", "login_email" }) Assert.True(Get<FlatBtn>(b).Visible, b);
+        Assert.False(Get<FlatBtn>("settings").Visible);
+        Click("login_email");
+        Click("lf_alt");                                  // «Создать аккаунт»
+        Assert.Equal("register", Field<string>("loginMode"));
+        Put("lf_email", "Reg@Example.org"); Put("lf_pass", "password1"); Put("lf_pass2", "password1");
+        Assert.False(Get<FlatBtn>("lf_submit").Enabled);
+        Click("lf_consent");
+        Assert.False(Get<FlatBtn>("lf_submit").Enabled);
+        Click("lf_consent_pd");
+        Assert.True(Get<FlatBtn>("lf_submit").Enabled);
+        Click("lf_submit");
+        Until(() => Field<string>("loginMode") == "code", "шаг кода");
+        Assert.Equal("", Get<TextBox>("lf_pass").Text);
+        Put("lf_code", Code("reg@example.org"));
+        Click("lf_submit");
+        Until(() => Token != null && View == "main", "вход после кода");
+        Assert.Contains("@user1", Field<Label>("vAccount").Text);
+        // новая учётка без доступа: плашка предлагает пробу, строка «Доступ» — «нет»
+        Until(() => NoticeText == L.T("n_no_trial"), "плашка пробы");
+        Assert.Equal(L.T("access_none"), Field<Label>("vAccess").Text);
+        Click("notice_btn");
+        Until(() => Field<object>("baseInfo") != null, "настройки после пробы");
+        Assert.StartsWith(L.F("access_until", "").Trim(), Field<Label>("vAccess").Text);
+        Assert.Equal(VpnWarn.Addr(Settings.Load().Port), Field<Label>("vAddr").Text);
+        Assert.Contains("проба выдана", srv.Log());
+    }
+
+    [Fact]
+    public void EmailSignInWithTheSecondStepCodeThenSignOutEverywhere()
+    {
+        string other = Account("two@example.org");       // тот же человек на другом компьютере
+        srv.Test("twofa", new Dictionary<string, object> { { "user", "two@example.org" } });
+        Open();
+        Click("login_email");
+        Put("lf_email", "two@example.org"); Put("lf_pass", "password1");
+        Click("lf_submit");
+        Until(() => Field<string>("lfTicket") != null, "шаг кода второго шага");
+        Assert.False(Get<FlatBtn>("lf_resend").Enabled);  // повтор — не раньше, чем разрешит сервер
+        Put("lf_code", "000000");
+        Click("lf_submit");
+        Until(() => Field<Msg>("loginMsg") != null && !Field<bool>("lfBusy"), "отказ неверному коду");
+        Assert.Null(Token);
+        Put("lf_code", Regex.Matches(srv.Log(), "почта для two@example.org: код (\\d{6}) \\(подтверждение входа").Cast<Match>().Last().Groups[1].Value);
+        Click("lf_submit");
+        Until(() => Token != null && View == "main", "вход");
+        Click("settings");
+        Assert.Equal("settings", View);
+        Click("acc_all_btn");
+        Assert.Equal("login", View);
+        Assert.False(File.Exists(Store.TokenPath));
+        Until(() => srv.Log().Contains("отозвано токенов: 2"), "отзыв всех токенов");
+        Assert.Equal(401, Api.Req("GET", "/api/app/config", null, other, 5000).Code);
+    }
+
+    [Fact]
+    public void TelegramLoginIsApprovedByPollThenTheTrialAsksForConsentInTheBar()
+    {
+        Open();
+        Click("login_tg");
+        Until(() => Field<string>("loginTok") != null, "login/start");
+        srv.Test("approve", new Dictionary<string, object> { { "token", Field<string>("loginTok") }, { "user", "tgperson" } });
+        Until(() => Token != null && View == "main", "вход через Telegram");
+        Assert.Contains("@tgperson", Field<Label>("vAccount").Text);
+        Until(() => NoticeText == L.T("n_no_trial"), "плашка пробы");
+        Click("notice_btn");                              // учётка Telegram без согласия: 409
+        Until(() => Get<CheckMark>("notice_consent").Visible, "галочка согласия в плашке");
+        Assert.Equal(L.T("n_trial_consent"), NoticeText);
+        Assert.False(Get<FlatBtn>("notice_btn").Enabled);
+        Click("notice_consent");
+        Assert.True(Get<FlatBtn>("notice_btn").Enabled);
+        Click("notice_btn");
+        Until(() => Field<object>("baseInfo") != null, "настройки после пробы с согласием");
+        Assert.False(Get<CheckMark>("notice_consent").Visible);
+    }
+
+    [Fact]
+    public void ContinueWithoutSignInKeepsTheInstallerKeyAndClearsTheForm()
+    {
+        File.WriteAllText(Path.Combine(dir, "base.json"), "{\"src\":\"installer\",\"cfg\":{\"servers\":[{\"server\":\"127.0.0.1\",\"server_port\":9,"
+            + "\"method\":\"2022-blake3-aes-256-gcm\",\"password\":\"pw\",\"remarks\":\"khv\"}]}}");
+        Open();
+        Assert.Equal("main", View);
+        Assert.Equal(L.T("access_installer"), Field<Label>("vAccess").Text);
+        Assert.Equal(L.T("n_sign_in"), NoticeText);
+        Click("notice_btn");
+        Assert.Equal("login", View);
+        Click("login_email");
+        Put("lf_email", "x@example.org"); Put("lf_pass", "secret");
+        Click("skip");
+        Assert.Equal("main", View);
+        Assert.Equal("buttons", Field<string>("loginMode"));
+        Assert.Equal("", Get<TextBox>("lf_pass").Text);
+        Assert.True(File.Exists(Store.BasePath));
+    }
+
+    [Fact]
+    public void PowerButtonAndTrayTurnTheRouteOffAndOn()
+    {
+        SignedIn("power@example.org", 30);
+        Open();
+        Until(() => Field<object>("baseInfo") != null, "настройки");
+        Click(Field<Hero>("hero").Power);
+        Assert.False(Settings.Load().RouteOn);
+        Assert.Contains("dalrotec-off.acl", File.ReadAllText(Route.CfgPath));
+        Assert.Equal(L.T("hero_off"), Field<Hero>("hero").Title);
+        var trayRoute = Field<ToolStripMenuItem>("trayRoute");
+        Assert.Equal(L.T("tray_route_on"), trayRoute.Text);
+        trayRoute.PerformClick(); Pump();
+        Assert.True(Settings.Load().RouteOn);
+        Assert.DoesNotContain("dalrotec-off.acl", File.ReadAllText(Route.CfgPath));
+        Assert.Equal(L.T("tray_route_off"), trayRoute.Text);
+        Field<ToolStripMenuItem>("trayRestart").PerformClick(); Pump();
+        Assert.Contains(Log.Tail(30), l => l.Contains("перезапуск по кнопке"));
+    }
+
+    [Fact]
+    public void ClosingTheWindowKeepsTheProgramInTheTray()
+    {
+        Open();
+        f.Close(); Pump();
+        Assert.False(f.IsDisposed);
+        Assert.False(f.Visible);
+        Assert.Contains(Log.Tail(10), l => l.Contains(L.Ru("b_bg")));
+        Call("ShowFromTray");
+        Assert.True(f.Visible);
+    }
+
+    [Fact]
+    public void SettingsRefuseABadPortSwitchThemeAndLanguageAtOnceAndSignOut()
+    {
+        SignedIn("set@example.org", 30);
+        Open();
+        Until(() => Field<object>("baseInfo") != null, "настройки");
+        Click("settings");
+        int port = Settings.Load().Port;
+        Put("port", "80");
+        Click("port_apply");
+        Assert.Equal(L.T("s_port_bad"), Field<Label>("portHint").Text);
+        Assert.Equal(port, Settings.Load().Port);
+        Get<Segmented>("theme").SelectedIndex = 2;       // тёмная
+        Until(() => Ui.T.Dark, "тёмная тема");
+        Assert.Equal("settings", View);
+        Assert.Equal(Ui.T.Bg, Field<Panel>("settingsView").BackColor);
+        Get<Segmented>("lang").SelectedIndex = 2;        // English
+        Until(() => L.En && Get<FlatBtn>("settings").Text == "Done", "английский");
+        Assert.Equal("en", Settings.Load().Lang);
+        Click("acc_btn");
+        Assert.Equal("login", View);
+        Assert.Null(Token);
+        Until(() => srv.Log().Contains("отозвано токенов: 1"), "отзыв токена");
+    }
+
+    [Fact]
+    public void ServerNoticeWithItsButtonThenAccessBlockedAndEnded()
+    {
+        srv.Test("notices", new Dictionary<string, object> { { "notices", new object[] { new Dictionary<string, object> {
+            { "id", "n1" }, { "kind", "news" }, { "text", "Новый вход в Токио" }, { "button", "Подробнее" },
+            { "url", "https://dalrotec.com/faq/" } } } } });
+        SignedIn("note@example.org", 30);
+        Open();
+        Until(() => NoticeText == "Новый вход в Токио", "сообщение сервера");
+        Assert.Equal("Подробнее", Get<FlatBtn>("notice_btn").Text);
+        Click("notice_btn");
+        Assert.Contains(Log.Tail(30), l => l.Contains("открыта ссылка: https://dalrotec.com/faq/"));
+        Assert.True(NoticeState.Load(NoticeState.FilePath).IsHidden("n1", NoticeRules.Now()));
+        srv.Test("block", new Dictionary<string, object> { { "user", "note@example.org" } });
+        Call("FetchConfig");
+        Until(() => Field<bool>("accessBlocked"), "доступ закрыт");
+        Assert.Equal(L.T("n_access_blocked"), NoticeText);
+        srv.Test("block", new Dictionary<string, object> { { "user", "note@example.org" }, { "on", false } });
+        srv.Test("paid", new Dictionary<string, object> { { "user", "note@example.org" }, { "days", -1 } });
+        Call("FetchConfig");
+        Until(() => !Field<bool>("accessBlocked") && Field<bool>("accessEnded"), "доступ закончился");
+        Assert.Equal(L.T("n_access_ended"), NoticeText);
+        Assert.Equal(L.T("access_ended"), Field<Label>("vAccess").Text);
+    }
+}
