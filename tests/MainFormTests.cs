@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,13 +13,14 @@ using Xunit;
 // stand-in, controls found by their Name, private state read by reflection.
 public class MainFormTests : IDisposable
 {
-    readonly ServerStandIn srv = new ServerStandIn();
+    readonly ServerStandIn srv;
     readonly string dir = Path.Combine(Path.GetTempPath(), "dt-win-" + Guid.NewGuid().ToString("N"));
     MainForm f;
 
     public MainFormTests()
     {
         Directory.CreateDirectory(dir);
+        srv = new ServerStandIn("--download-dir \"" + Www + "\"");
         Opt.Parse(new[] { "--data-dir", dir, "--api", srv.Url });
         Opt.QuietUi = true;
         File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"auto_start\": false, \"auto_update\": false}");
@@ -89,6 +91,19 @@ public class MainFormTests : IDisposable
     }
 
     string NoticeText { get { return Field<NoticeBox>("notice").Tag as string; } }
+
+    // The server stand-in's /download/ folder, where the publisher's step (stubs/installer) puts new versions.
+    string Www { get { return Path.Combine(dir, "www"); } }
+
+    // Signed in, the engine on a free port, auto-update on (as it is by default), the window open.
+    void OpenForUpdates(string email)
+    {
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"auto_start\": false, \"port\": " + Route.FreePort(0) + "}");
+        SignedIn(email, 30);
+        Open();
+    }
+
+    void IdleCheck(DateTime now) { typeof(MainForm).GetMethod("IdleCheck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { now }); }
 
     [Fact]
     public void LoginScreenThenRegistrationWithBothConsentsAndTheCodeThenTheTrial()
@@ -271,5 +286,51 @@ public class MainFormTests : IDisposable
         Until(() => !Field<bool>("accessBlocked") && Field<bool>("accessEnded"), "доступ закончился");
         Assert.Equal(L.T("n_access_ended"), NoticeText);
         Assert.Equal(L.T("access_ended"), Field<Label>("vAccess").Text);
+    }
+
+    [Fact]
+    public void SettingsCheckFindsTheNewerVersionAndAutoUpdateDownloadsIt()
+    {
+        OpenForUpdates("upd@example.org");
+        Until(() => Field<Msg>("updStatus") != null, "проверка при запуске");
+        Assert.Equal("u_server", Field<Msg>("updStatus").Key);   // ещё ничего не выпущено: 404
+        string setup = Stubs.Setup.Publish(Www, "2.4.13");
+        Click("settings");
+        Click("update_check");
+        Until(() => Field<string>("updStage") == "ready", "скачивание 2.4.13");
+        Assert.Equal(new Msg("u_available", "2.4.13").ToString(), Field<Label>("updLabel").Text);
+        Assert.Equal(File.ReadAllBytes(setup), File.ReadAllBytes(Field<string>("updFile")));
+        Assert.Equal(L.F("n_ready", "2.4.13"), NoticeText);
+        Assert.Equal(L.T("n_update_now"), Get<FlatBtn>("notice_btn").Text);
+    }
+
+    // Auto-install waits while a terminal (another process) holds a connection to the proxy and
+    // installs after two minutes with none.
+    [Fact]
+    public void AutoInstallWaitsUntilNoConnectionToTheProxyForTwoMinutes()
+    {
+        Stubs.Setup.Publish(Www, "2.4.13");
+        OpenForUpdates("idle@example.org");
+        Until(() => Field<string>("updStage") == "ready", "скачивание при запуске");
+        File.AppendAllText(Field<string>("updFile"), "x");   // any install stops at the recheck, before the run
+        int port = Settings.Load().Port, own;
+        Until(() => Route.PortOwner(port) > 0, "прокси слушает");
+        var term = Process.Start(new ProcessStartInfo("bash", "-c 'exec 3<>/dev/tcp/127.0.0.1/" + port + "; read -t 60 -u 3'") { UseShellExecute = false });
+        try
+        {
+            Until(() => Route.ProxyConnections(new[] { port }, out own) == 1, "соединение терминала");
+            DateTime t = DateTime.Now;
+            IdleCheck(t); IdleCheck(t.AddMinutes(3));
+            Assert.Equal("ready", Field<string>("updStage"));
+            Assert.Contains(Log.Tail(30), l => l.Contains("обновление 2.4.13 ждёт: к прокси подключено соединений 1"));
+        }
+        finally { term.Kill(); term.WaitForExit(); }
+        Until(() => Route.ProxyConnections(new[] { port }, out own) == 0, "терминал отключился");
+        DateTime idle = DateTime.Now;
+        IdleCheck(idle); IdleCheck(idle.AddSeconds(100));
+        Assert.Equal("ready", Field<string>("updStage"));
+        IdleCheck(idle.AddSeconds(130));
+        Assert.Contains(Log.Tail(30), l => l.Contains("обновление 2.4.13: ставим — к прокси никто не подключён 2 минуты"));
+        Assert.Equal("error", Field<string>("updStage"));
     }
 }

@@ -8,9 +8,10 @@
 //       the program carries the real publisher's public key instead.
 //   DalroTec-VERSION-setup.exe /S /update [program args]
 //       what Updater.Run starts: the version is in the file's own name (Updater.Download saves it
-//       so); the program is the process that started it (its parent: its command line up to the
-//       .exe gives how to start it again). Waits for it to quit, then starts it again with the
-//       given args (Opt.PassArgs) and "--updated VERSION". It installs no files.
+//       so); the program is the process that started it (its parent), installed where the
+//       environment variable DALROTEC_EXE says (stubs/start sets it; a real installer knows its
+//       install folder). Waits for it to quit, then starts it again with the given args
+//       (Opt.PassArgs) and "--updated VERSION". It installs no files.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -56,17 +57,18 @@ namespace Stubs
         {
             Match m = Regex.Match(Path.GetFileName(typeof(Setup).Assembly.Location), @"^DalroTec-(.+)-setup\.exe$");
             int pid = int.Parse(Stat("self")[1]);
-            string[] cmd = File.ReadAllText("/proc/" + pid + "/cmdline").TrimEnd('\0').Split('\0');
-            int exe = Array.FindIndex(cmd, s => s.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
-            if (!m.Success || exe < 0) { Console.Error.WriteLine("setup: no version in the file name or no program to restart"); return 1; }
-            Console.WriteLine("setup " + m.Groups[1].Value + ": waiting for " + pid + " (" + cmd[exe] + ") to quit");
-            for (int i = 0; Alive(pid); i++)
+            string exe = Environment.GetEnvironmentVariable("DALROTEC_EXE");
+            if (!m.Success || exe == null) { Console.Error.WriteLine("setup: no version in the file name or no DALROTEC_EXE"); return 1; }
+            Console.WriteLine("setup " + m.Groups[1].Value + ": waiting for " + pid + " (" + exe + ") to quit");
+            // The program quits right after starting us, often before we read its /proc: then our
+            // parent is already another process, not the program.
+            for (int i = 0; Alive(pid, Path.GetFileName(exe)); i++)
             {
                 if (i == 600) { Console.Error.WriteLine("setup: the program did not quit in 2 minutes"); return 1; }
                 Thread.Sleep(200);
             }
-            var argv = cmd.Skip(1).Take(exe).Concat(args).Concat(new[] { "--updated", m.Groups[1].Value });
-            Process.Start(new ProcessStartInfo(cmd[0], string.Join(" ", argv.Select(Quote))) { UseShellExecute = false });
+            var argv = args.Concat(new[] { "--updated", m.Groups[1].Value });
+            Process.Start(new ProcessStartInfo(exe, string.Join(" ", argv.Select(Quote))) { UseShellExecute = false });
             return 0;
         }
 
@@ -77,9 +79,9 @@ namespace Stubs
             return s.Substring(s.LastIndexOf(')') + 2).Split(' ');
         }
 
-        static bool Alive(int pid)
+        static bool Alive(int pid, string exe)
         {
-            try { return Stat(pid.ToString())[0] != "Z"; } catch (IOException) { return false; }
+            try { return Stat(pid.ToString())[0] != "Z" && File.ReadAllText("/proc/" + pid + "/cmdline").Contains(exe); } catch (IOException) { return false; }
         }
 
         static string Quote(string s) { return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
