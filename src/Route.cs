@@ -221,7 +221,7 @@ internal class Route
         if (p == null) return;
         try { if (!p.HasExited) { p.Kill(); p.WaitForExit(3000); } }
         catch (Exception e) { Log.W(Name + ": остановка — " + e.Message); }
-        Log.W((isProbe ? "проба: " : "") + Name + " остановлен");
+        Log.W((isProbe ? "проба: " : "") + Path.GetFileNameWithoutExtension(p.StartInfo.FileName) + " остановлен");   // UseSingBox уже сменил Name
     }
 
     public void Restart(int port)

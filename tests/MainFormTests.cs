@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,7 +13,8 @@ using Xunit;
 // stand-in, controls found by their Name, private state read by reflection.
 public class MainFormTests : IDisposable
 {
-    readonly ServerStandIn srv = new ServerStandIn();
+    static readonly int relayPort = RouteTests.Free();   // входы в настройках сервера: relay.py --tcp
+    readonly ServerStandIn srv = new ServerStandIn("--relay 127.0.0.1:" + relayPort);
     readonly string dir = Path.Combine(Path.GetTempPath(), "dt-win-" + Guid.NewGuid().ToString("N"));
     MainForm f;
 
@@ -86,6 +88,13 @@ public class MainFormTests : IDisposable
         string tok = Account(email);
         srv.Test("paid", new Dictionary<string, object> { { "user", email }, { "days", days } });
         Store.SaveToken(tok);
+    }
+
+    // замер по таймеру — не дожидаясь интервала
+    bool MeasureNow()
+    {
+        if (!Field<bool>("measuring")) typeof(MainForm).GetField("nextMeasure", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, DateTime.MinValue);
+        return true;
     }
 
     string NoticeText { get { return Field<NoticeBox>("notice").Tag as string; } }
@@ -271,5 +280,42 @@ public class MainFormTests : IDisposable
         Until(() => !Field<bool>("accessBlocked") && Field<bool>("accessEnded"), "доступ закончился");
         Assert.Equal(L.T("n_access_ended"), NoticeText);
         Assert.Equal(L.T("access_ended"), Field<Label>("vAccess").Text);
+    }
+
+    [Fact]
+    public void EngineRunsOnTheServersConfigThenGoesDirectWhileTheEntryIsDownAndComesBack()
+    {
+        int port = RouteTests.Free();
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"port\": " + port + ", \"auto_start\": false, \"auto_update\": false}");
+        Process fapi = RouteTests.Listening(443) ? null : RouteTests.StartRelay("--fapi 127.0.0.1:443");
+        Process relay = RouteTests.StartRelay("--tcp 127.0.0.1:" + relayPort);
+        try
+        {
+            SignedIn("route@example.org", 30);
+            Open();
+            Route route = Field<Route>("route"), probe = Field<Route>("probe");
+            Until(() => route.Running && Field<long>("lastRoute") >= 0 && Field<long>("lastDirect") >= 0, "Binance через маршрут и напрямую");
+            Assert.Contains("\"local_port\": " + port, File.ReadAllText(Route.CfgPath));
+            Assert.Equal(L.F("val_ms", Field<long>("lastRoute")), Field<Tile>("tileRoute").Value);
+            Assert.Equal(L.F("val_ms", Field<long>("lastDirect")), Field<Tile>("tileDirect").Value);
+            // вход упал: три провала при отвечающем напрямую — терминал идёт напрямую, входы проверяет проба
+            relay.Kill(); relay.WaitForExit();
+            AutoDirect ad = Field<AutoDirect>("ad");
+            Until(() => MeasureNow() && ad.Active, "автопереход напрямую");
+            Assert.Contains("dalrotec-off.acl", File.ReadAllText(Route.CfgPath));
+            Assert.True(probe.Running, probe.LastError);
+            string err, kind;
+            Until(() => Route.Measure(port, true, true, out err, out kind) >= 0, "терминал напрямую через порт прокси");
+            // вход вернулся: три ответа пробы после выдержки — снова маршрут
+            relay = RouteTests.StartRelay("--tcp 127.0.0.1:" + relayPort);
+            ad.Since = DateTime.Now.AddMinutes(-2);
+            Until(() => MeasureNow() && !ad.Active, "возврат на маршрут");
+            Assert.DoesNotContain("dalrotec-off.acl", File.ReadAllText(Route.CfgPath));
+            Assert.False(probe.Running);
+        }
+        finally
+        {
+            foreach (Process p in new[] { relay, fapi }) try { p?.Kill(); } catch (InvalidOperationException) { }   // may have ended
+        }
     }
 }

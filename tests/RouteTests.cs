@@ -341,10 +341,11 @@ public class RouteTests : IDisposable
         return p;
     }
 
-    Process Relay(string args)
+    Process Relay(string args) { Process p = StartRelay(args); procs.Add(p); return p; }
+
+    internal static Process StartRelay(string args)
     {
         var p = Process.Start(new ProcessStartInfo("python3", "-u \"" + Path.Combine(Root(), "stubs", "relay.py") + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true });
-        procs.Add(p);
         p.StandardOutput.ReadLine();   // "... on HOST:PORT"
         return p;
     }
@@ -356,7 +357,7 @@ public class RouteTests : IDisposable
         return p;
     }
 
-    static int Free()
+    internal static int Free()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -365,7 +366,7 @@ public class RouteTests : IDisposable
         return p;
     }
 
-    static bool Listening(int port)
+    internal static bool Listening(int port)
     {
         try { using (new TcpClient("127.0.0.1", port)) return true; }
         catch (SocketException) { return false; }
