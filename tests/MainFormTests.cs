@@ -13,6 +13,7 @@ using Xunit;
 // stand-in, controls found by their Name, private state read by reflection.
 public class MainFormTests : IDisposable
 {
+    static readonly int relayPort = RouteTests.Free();   // входы в настройках сервера: relay.py --tcp
     readonly ServerStandIn srv;
     readonly string dir = Path.Combine(Path.GetTempPath(), "dt-win-" + Guid.NewGuid().ToString("N"));
     MainForm f;
@@ -20,7 +21,7 @@ public class MainFormTests : IDisposable
     public MainFormTests()
     {
         Directory.CreateDirectory(dir);
-        srv = new ServerStandIn("--download-dir \"" + Www + "\"");
+        srv = new ServerStandIn("--relay 127.0.0.1:" + relayPort + " --download-dir \"" + Www + "\"");
         Opt.Parse(new[] { "--data-dir", dir, "--api", srv.Url });
         Opt.QuietUi = true;
         File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"auto_start\": false, \"auto_update\": false}");
@@ -88,6 +89,13 @@ public class MainFormTests : IDisposable
         string tok = Account(email);
         srv.Test("paid", new Dictionary<string, object> { { "user", email }, { "days", days } });
         Store.SaveToken(tok);
+    }
+
+    // замер по таймеру — не дожидаясь интервала
+    bool MeasureNow()
+    {
+        if (!Field<bool>("measuring")) typeof(MainForm).GetField("nextMeasure", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, DateTime.MinValue);
+        return true;
     }
 
     string NoticeText { get { return Field<NoticeBox>("notice").Tag as string; } }
@@ -332,5 +340,39 @@ public class MainFormTests : IDisposable
         IdleCheck(idle.AddSeconds(130));
         Assert.Contains(Log.Tail(30), l => l.Contains("обновление 2.4.13: ставим — к прокси никто не подключён 2 минуты"));
         Assert.Equal("error", Field<string>("updStage"));
+    public void EngineRunsOnTheServersConfigThenGoesDirectWhileTheEntryIsDownAndComesBack()
+    {
+        int port = RouteTests.Free();
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"port\": " + port + ", \"auto_start\": false, \"auto_update\": false}");
+        Process fapi = RouteTests.Listening(443) ? null : RouteTests.StartRelay("--fapi 127.0.0.1:443");
+        Process relay = RouteTests.StartRelay("--tcp 127.0.0.1:" + relayPort);
+        try
+        {
+            SignedIn("route@example.org", 30);
+            Open();
+            Route route = Field<Route>("route"), probe = Field<Route>("probe");
+            Until(() => route.Running && Field<long>("lastRoute") >= 0 && Field<long>("lastDirect") >= 0, "Binance через маршрут и напрямую");
+            Assert.Contains("\"local_port\": " + port, File.ReadAllText(Route.CfgPath));
+            Assert.Equal(L.F("val_ms", Field<long>("lastRoute")), Field<Tile>("tileRoute").Value);
+            Assert.Equal(L.F("val_ms", Field<long>("lastDirect")), Field<Tile>("tileDirect").Value);
+            // вход упал: три провала при отвечающем напрямую — терминал идёт напрямую, входы проверяет проба
+            relay.Kill(); relay.WaitForExit();
+            AutoDirect ad = Field<AutoDirect>("ad");
+            Until(() => MeasureNow() && ad.Active, "автопереход напрямую");
+            Assert.Contains("dalrotec-off.acl", File.ReadAllText(Route.CfgPath));
+            Assert.True(probe.Running, probe.LastError);
+            string err, kind;
+            Until(() => Route.Measure(port, true, true, out err, out kind) >= 0, "терминал напрямую через порт прокси");
+            // вход вернулся: три ответа пробы после выдержки — снова маршрут
+            relay = RouteTests.StartRelay("--tcp 127.0.0.1:" + relayPort);
+            ad.Since = DateTime.Now.AddMinutes(-2);
+            Until(() => MeasureNow() && !ad.Active, "возврат на маршрут");
+            Assert.DoesNotContain("dalrotec-off.acl", File.ReadAllText(Route.CfgPath));
+            Assert.False(probe.Running);
+        }
+        finally
+        {
+            foreach (Process p in new[] { relay, fapi }) try { p?.Kill(); } catch (InvalidOperationException) { }   // may have ended
+        }
     }
 }
