@@ -340,6 +340,9 @@ public class MainFormTests : IDisposable
         IdleCheck(idle.AddSeconds(130));
         Assert.Contains(Log.Tail(30), l => l.Contains("обновление 2.4.13: ставим — к прокси никто не подключён 2 минуты"));
         Assert.Equal("error", Field<string>("updStage"));
+    }
+
+    [Fact]
     public void EngineRunsOnTheServersConfigThenGoesDirectWhileTheEntryIsDownAndComesBack()
     {
         int port = RouteTests.Free();
