@@ -16,9 +16,8 @@ using Xunit;
 public class CheckViewTests : IDisposable
 {
     const string Email = "check@example.org";
-    static readonly string Root = FindRoot();
     readonly string dir = Path.Combine(Path.GetTempPath(), "dt-check-" + Guid.NewGuid().ToString("N"));
-    readonly int relayPort = Free(), hy2Port = Free(), port = Free();
+    readonly int relayPort = RouteTests.Free(), hy2Port = RouteTests.Free(), port = RouteTests.Free();
     readonly List<Process> procs = new List<Process>();
     readonly ServerStandIn srv;
     Process relay;
@@ -27,7 +26,7 @@ public class CheckViewTests : IDisposable
     public CheckViewTests()
     {
         srv = new ServerStandIn("--relay 127.0.0.1:" + relayPort + " --hy2 127.0.0.1:" + hy2Port);
-        if (!Listening(443)) Start("python3", "-u \"" + Root + "/stubs/relay.py\" --fapi 127.0.0.1:443").StandardOutput.ReadLine();
+        if (!RouteTests.Listening(443)) procs.Add(RouteTests.StartRelay("--fapi 127.0.0.1:443"));
         relay = Relay();
         Start("bash", "-c 'while :; do cat 2>/dev/null </dev/tcp/127.0.0.1/" + port + " >/dev/null; sleep 0.2; done'");
         Directory.CreateDirectory(dir);
@@ -152,8 +151,8 @@ public class CheckViewTests : IDisposable
 
     Process Relay()
     {
-        Process p = Start("python3", "-u \"" + Root + "/stubs/relay.py\" --tcp 127.0.0.1:" + relayPort + " --hy2 127.0.0.1:" + hy2Port);
-        p.StandardOutput.ReadLine();                      // "... on HOST:PORT"
+        Process p = RouteTests.StartRelay("--tcp 127.0.0.1:" + relayPort + " --hy2 127.0.0.1:" + hy2Port);
+        procs.Add(p);
         return p;
     }
 
@@ -162,27 +161,5 @@ public class CheckViewTests : IDisposable
         var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
         procs.Add(p);
         return p;
-    }
-
-    static string FindRoot()
-    {
-        string d = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(d, "stubs", "relay.py"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
-        return d;
-    }
-
-    static int Free()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
-
-    static bool Listening(int p)
-    {
-        try { using (new TcpClient("127.0.0.1", p)) return true; }
-        catch (SocketException) { return false; }
     }
 }
