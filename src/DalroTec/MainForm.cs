@@ -672,7 +672,7 @@ internal partial class MainForm {
         c.Os = QualityReport.OsLine();
         foreach (TermInfo ti in terms) {
             // At most eight terminals are reported, and only those with a slug and a state other
-            // than None.
+            // than NotRunning.
             if (ti.Slug != null && ti.State != TermState.NotRunning && c.Terms.Count < 8)
                 c.Terms.Add(ti.Id + ":" + ti.State.ToString().ToLowerInvariant());
         }
