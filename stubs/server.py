@@ -245,8 +245,8 @@ def send_code(email, why, verify, code=200):
 def test_api(path, b):
     """Test-only calls: the user's yes in Telegram or on the site, paid access, blocking, 2FA, notices, a down server."""
     acc = accounts.get(str(b.get("user") or "").lower())
-    if path == "/test/approve":
-        t = logins.get(str(b.get("token")))
+    if path == "/test/approve":   # без token — последний начатый вход (человек у экрана токена не видит)
+        t = logins.get(str(b.get("token") or (list(logins)[-1] if logins else "")))
         if not t or not b.get("user"):
             return 404, {"error": "нет такого входа"}
         t["acc"] = acc or new_account(str(b["user"]).lower(), b.get("kind", "tg"))

@@ -91,6 +91,16 @@ public class MainFormTests : IDisposable
         Store.SaveToken(tok);
     }
 
+    // Another computer signed in to the same account: its device token.
+    static string OtherDevice(string email)
+    {
+        return Json.Str(Api.Req("POST", EmailAuth.LoginPath, EmailAuth.LoginBody(email, "password1"), null, 5000).Json, "device_token");
+    }
+
+    static int ConfigCode(string tok) { return Api.Req("GET", "/api/app/config", null, tok, 5000).Code; }
+
+    void Due(string timer) { typeof(MainForm).GetField(timer, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, DateTime.MinValue); }
+
     // замер по таймеру — не дожидаясь интервала
     bool MeasureNow()
     {
@@ -377,5 +387,74 @@ public class MainFormTests : IDisposable
         {
             foreach (Process p in new[] { relay, fapi }) try { p?.Kill(); } catch (InvalidOperationException) { }   // may have ended
         }
+    }
+
+    // The account signed out of all devices elsewhere: the next config answers 401, the window goes back to
+    // sign-in with l_revoked and keeps the previous key («Продолжить без входа»).
+    [Fact]
+    public void Config401SendsTheWindowToSignInAndKeepsThePreviousKey()
+    {
+        SignedIn("gone@example.org", 30);
+        Open();
+        Until(() => Field<object>("baseInfo") != null, "настройки");
+        Assert.True(Revoker.Send(OtherDevice("gone@example.org"), true, 5000));
+        Call("FetchConfig");
+        Until(() => View == "login", "вход после 401");
+        Assert.Null(Token);
+        Assert.False(File.Exists(Store.TokenPath));
+        Assert.Equal(L.T("l_revoked"), Field<Label>("loginStatus").Text);
+        Assert.True(Get<FlatBtn>("skip").Visible);
+        Click("skip");
+        Assert.Equal("main", View);
+        Assert.True(File.Exists(Store.BasePath));
+    }
+
+    // Sign-out of all devices while the server answers 503 waits in revoke.dat; the next start sends it
+    // once the server answers, and the other computer's token is revoked.
+    [Fact]
+    public void SignOutEverywhereWhileTheServerIsDownIsSentFromRevokeDatAtTheNextStart()
+    {
+        SignedIn("down@example.org", 30);
+        string other = OtherDevice("down@example.org");
+        Open();
+        srv.Test("down", new Dictionary<string, object> { { "mode", "503" } });
+        Click("settings");
+        Click("acc_all_btn");
+        Until(() => Store.HasRevoke(), "revoke.dat");
+        Call("Shutdown"); f.Dispose();
+        srv.Test("down", new Dictionary<string, object> { { "mode", "" } });
+        Assert.Equal(200, ConfigCode(other));
+        Open();
+        Until(() => !Store.HasRevoke(), "отзыв при запуске");
+        Assert.Equal(401, ConfigCode(other));
+        Assert.Contains("отозвано токенов: 2", srv.Log());
+    }
+
+    // The window's timer sends the measurements' summary once the server takes it ("report": true) and
+    // plans the next one by the server's "every" (900 s), not the default 600.
+    [Fact]
+    public void QualityReportGoesOutOnTheWindowsTimerAtTheServersInterval()
+    {
+        SignedIn("rep@example.org", 30);
+        Open();
+        Until(() => Field<object>("baseInfo") != null, "настройки");
+        Field<QualityReport>("report").Cycle(true, 40, 30, null, false, true);
+        Due("nextReport");
+        Until(() => srv.Log().Contains("сводка замеров: учётка") && !Field<bool>("reportBusy"), "сводка замеров");
+        Assert.InRange((Field<DateTime>("nextReport") - DateTime.Now).TotalSeconds, 860, 935);
+    }
+
+    // One trial per computer: a second account on it gets 403 trial_device and the bar's button leads to payment.
+    [Fact]
+    public void TrialIsRefusedToASecondAccountOnTheSameComputer()
+    {
+        Assert.True(Fp.Wait(20000));
+        Assert.Equal(AuthKind.Sent, EmailAuth.SendClear(EmailAuth.TrialPath, new Dictionary<string, object>(), Account("first@example.org"), null).Kind);
+        Store.SaveToken(Account("second@example.org"));
+        Open();
+        Until(() => Field<string>("accessCode") == "trial_device", "403 trial_device");
+        Assert.Equal(L.T("access_ended_trial"), Field<Label>("vAccess").Text);
+        Click("notice_btn");
+        Assert.Contains(Log.Tail(30), l => l.Contains("dalrotec.com/pay/"));
     }
 }
