@@ -126,13 +126,9 @@ public class RouteTests : IDisposable
     [Fact]
     public void MeasuresThroughTheProxyAndDirectly()
     {
-        int relay = Free();
-        Process r = Relay("--tcp 127.0.0.1:" + relay);
-        int port = Free();
-        WriteCfg(port, 0, ServerCfg(relay, relay), null);
-        Route route = New(false);
-        route.Start(port);
-        Ready(port);
+        int port;
+        Process r;
+        Route route = RunningRoute(out port, out r);
         string kind, err;
         Assert.True(Route.Measure(port, true, true, out err, out kind) >= 0, err);
         Assert.Null(kind);
@@ -152,7 +148,7 @@ public class RouteTests : IDisposable
 
         // direct mode (the off acl, [bypass_all]): the same engine goes direct without the relay
         File.WriteAllText(Path.Combine(dir, "off.acl"), "[bypass_all]\n");
-        WriteCfg(port, 0, ServerCfg(relay, relay), "off.acl");
+        WriteCfg(port, 0, ServerCfg(Free(), Free()), "off.acl");
         route.Start(port);
         Ready(port);
         Assert.True(Route.Measure(port, true, true, out err, out kind) >= 0, err);
@@ -224,13 +220,9 @@ public class RouteTests : IDisposable
     [Fact]
     public void DeadEngineIsSeenAndEnsureBringsItBack()
     {
-        int relay = Free();
-        Relay("--tcp 127.0.0.1:" + relay);
-        int port = Free();
-        WriteCfg(port, 0, ServerCfg(relay, relay), null);
-        Route route = New(false);
-        route.Start(port);
-        Ready(port);
+        int port;
+        Process relay;
+        Route route = RunningRoute(out port, out relay);
         using (Process p = Process.GetProcessById(route.Pid)) { p.Kill(); p.WaitForExit(); }
         Assert.False(route.Running);
         Assert.Equal("r_start_failed", route.LastErr.Key);
@@ -285,13 +277,9 @@ public class RouteTests : IDisposable
     [Fact]
     public void ProxyConnectionsCountOthersApartFromOwn()
     {
-        int relay = Free();
-        Relay("--tcp 127.0.0.1:" + relay);
-        int port = Free();
-        WriteCfg(port, 0, ServerCfg(relay, relay), null);
-        Route route = New(false);
-        route.Start(port);
-        Ready(port);
+        int port;
+        Process relay;
+        Route route = RunningRoute(out port, out relay);
         Assert.Equal(route.Pid, Route.PortOwner(port));
         int own;
         Assert.Equal(0, Route.ProxyConnections(new[] { port }, out own));
@@ -307,6 +295,19 @@ public class RouteTests : IDisposable
     // ---------- helpers ----------
 
     Route New(bool probe) { var r = new Route(probe); routes.Add(r); return r; }
+
+    // sslocal on a free port, through a relay stand-in of its own
+    Route RunningRoute(out int port, out Process relay)
+    {
+        int rport = Free();
+        relay = Relay("--tcp 127.0.0.1:" + rport);
+        port = Free();
+        WriteCfg(port, 0, ServerCfg(rport, rport), null);
+        Route route = New(false);
+        route.Start(port);
+        Ready(port);
+        return route;
+    }
 
     // a server config like the DalroTec server's: de (down) and fi (the relay), keys the client drops
     static string ServerCfg(int de, int fi)
@@ -357,14 +358,7 @@ public class RouteTests : IDisposable
         return p;
     }
 
-    internal static int Free()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
+    internal static int Free() { return Route.FreePort(0); }
 
     internal static bool Listening(int port)
     {
