@@ -23,7 +23,10 @@ class ClefReader {
                     if (s.Length < o) o = 0;                  // файл пересоздали: читаем с начала
                     if (s.Length == o) continue;
                     s.Seek(o, SeekOrigin.Begin);
-                    var rd = new StreamReader(s, Encoding.UTF8);
+                    byte[] buf = new byte[s.Length - o];
+                    s.Read(buf, 0, buf.Length);
+                    int end = Array.LastIndexOf(buf, (byte)'\n') + 1;   // строку без '\n' сервер ещё дописывает: её прочтём в следующий раз
+                    var rd = new StreamReader(new MemoryStream(buf, 0, end), Encoding.UTF8);
                     string line;
                     while ((line = rd.ReadLine()) != null) {
                         int pipe;
@@ -32,7 +35,7 @@ class ClefReader {
                             mode[pipe] = m;
                         }
                     }
-                    off[p] = s.Position;
+                    off[p] = o + end;
                 }
             }
         } catch { }

@@ -109,6 +109,7 @@ internal partial class MainForm : Form, IMessageFilter
         // it also needs the auto-direct setting and a running process.
         bool adEligible = ud ? (st.RouteOn && baseInfo != null) : (st.RouteOn && st.AutoDirect && running && baseInfo != null);
         AdAct act = ad.OnRoute(adEligible, r >= 0, d >= 0);
+        int failsBefore = fails;
 
         if (r >= 0)
         {
@@ -141,7 +142,7 @@ internal partial class MainForm : Form, IMessageFilter
 
         // Successful measurements are logged only when a failure streak was just broken, to keep
         // the log quiet in steady operation.
-        if (r < 0 || fails > 0)
+        if (r < 0 || failsBefore > 0)
             Log.W("замер: " + (proxy ? "прокси (маршрут выкл.) " : (ud ? "маршрут (UDP) " : "маршрут ")) + (r >= 0 ? r + " мс" : "нет ответа (" + err + ")")
                 + ", напрямую " + (d >= 0 ? d + " мс" : "нет ответа")
                 + ((adEligible && r < 0 && ud) ? ", провалов UDP подряд " + ad.UdpFails + (ad.UdpFails >= 3 && d < 0 ? " — напрямую тоже нет ответа, остаёмся на UDP" : " из " + 3) : "")

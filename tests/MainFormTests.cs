@@ -385,7 +385,7 @@ public class MainFormTests : IDisposable
         }
         finally
         {
-            foreach (Process p in new[] { relay, fapi }) try { p?.Kill(); } catch (InvalidOperationException) { }   // may have ended
+            foreach (Process p in new[] { relay, fapi }) try { p?.Kill(); } catch (Exception) { }   // may have ended
         }
     }
 

@@ -17,6 +17,28 @@ public class ProgramTests
     }
 
     [Fact]
+    public void VatagaModeWaitsForTheLineTheServerIsStillWriting()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "dt-clef-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            string log = Path.Combine(dir, "log-20261214.clef");
+            string line = "{\"@mt\":\"Connection {ConnectionName} connected via proxy in {ProxyType} mode\",\"ProxyType\":\"Только заявки\",\"ProcessId\":4242}\n";
+            int half = line.IndexOf("заявки");
+            File.WriteAllText(log, line.Substring(0, half));
+            var reader = new ClefReader();
+            Assert.Null(reader.Read(dir, new[] { 4242 }));
+            File.AppendAllText(log, line.Substring(half));
+            Assert.Equal("orders", reader.Read(dir, new[] { 4242 }));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void AutoDirectSelfTestPasses()
     {
         bool ok;
@@ -49,7 +71,7 @@ public class ProgramTests
         }
         finally
         {
-            try { term.Kill(); } catch (InvalidOperationException) { } // it ends itself once the connection closes
+            try { term.Kill(); } catch (Exception) { } // it ends itself once the connection closes
             listener.Stop();
             Directory.Delete(dir, true);
         }
