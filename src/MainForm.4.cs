@@ -222,16 +222,8 @@ internal partial class MainForm : Form, IMessageFilter
             string vfapi = fapiIp;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                string rName = null, rPx = null, rWarn = null, rWhy = null; bool physGw = false;
-                try
-                {
-                    rName = Route.VpnName();
-                    physGw = Route.PhysicalIp() != null;
-                    rPx = VpnWarn.ReadSysProxy(vports);
-                    rWarn = VpnWarn.TrafficVpn(vfapi, physGw, out rWhy);
-                }
-                catch (Exception e) { rWhy = "ошибка проверки: " + e.GetType().Name; }
-                Post(delegate { vpnBusy = false; ApplyVpn(rName, physGw, rPx, rWarn, rWhy); });
+                MethodInvoker apply = ReadVpn(vports, vfapi);
+                Post(delegate { vpnBusy = false; apply(); });
             });
         }
 
@@ -269,6 +261,21 @@ internal partial class MainForm : Form, IMessageFilter
         }
         if (view == "main" && Visible && graph != null && st.ShowGraph) graph.Invalidate();
         CheckTick(now);
+    }
+
+    // VPN, системный прокси и VPN на пути к Binance — на рабочем потоке; возвращает ApplyVpn с итогом для UI-потока.
+    MethodInvoker ReadVpn(int[] vports, string vfapi)
+    {
+        string rName = null, rPx = null, rWarn = null, rWhy = null; bool physGw = false;
+        try
+        {
+            rName = Route.VpnName();
+            physGw = Route.PhysicalIp() != null;
+            rPx = VpnWarn.ReadSysProxy(vports);
+            rWarn = VpnWarn.TrafficVpn(vfapi, physGw, out rWhy);
+        }
+        catch (Exception e) { rWhy = "ошибка проверки: " + e.GetType().Name; }
+        return delegate { ApplyVpn(rName, physGw, rPx, rWarn, rWhy); };
     }
 
     // Проверка обновлений. Только проверка — download just records what's available.

@@ -103,15 +103,9 @@ partial class MainForm : Form, IMessageFilter {
             long rms = viaRoute ? Route.Measure(rport, true, false, out err, out kind) : -2;
             done(3, delegate { chk.RouteMs = rms; });
             // 4. VPN, системный прокси и другие сетевые программы
-            string vn = null, px = null, wn = null, vwhy = null; bool gw = false;
-            try {
-                vn = Route.VpnName();
-                gw = Route.PhysicalIp() != null;
-                px = VpnWarn.ReadSysProxy(ports);
-                wn = VpnWarn.TrafficVpn(vfapi, gw, out vwhy);
-            } catch (Exception e) { vwhy = "ошибка проверки: " + e.GetType().Name; }
+            MethodInvoker vpn = ReadVpn(ports, vfapi);
             List<string> apps = NetApps(own);
-            Post(delegate { ApplyVpn(vn, gw, px, wn, vwhy); });
+            Post(vpn);
             done(4, delegate {
                 chk.Vpn = vpnName; chk.VpnBad = vpnBad; chk.SysProxy = VpnWarn.Clean(sysProxy);
                 chk.VpnTraffic = vpnWarnName != null; chk.VpnTrafficName = vpnWarnName; chk.Apps = apps;
