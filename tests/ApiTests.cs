@@ -26,17 +26,10 @@ public class ApiTests
         return d;
     }
 
-    // the last code the stand-in "mailed" to this address
-    static string Code(ServerStandIn s, string email)
-    {
-        MatchCollection m = Regex.Matches(s.Log(), "почта для " + Regex.Escape(email) + @": код (\d+)");
-        return m[m.Count - 1].Groups[1].Value;
-    }
-
     static string SignUp(ServerStandIn s, string email)
     {
         EmailAuth.SendClear(EmailAuth.RegisterPath, EmailAuth.RegisterBody(email, Pw, Pw, true), null, email);
-        return EmailAuth.SendClear(EmailAuth.VerifyPath, EmailAuth.VerifyBody(email, Code(s, email)), null, email).DeviceToken;
+        return EmailAuth.SendClear(EmailAuth.VerifyPath, EmailAuth.VerifyBody(email, s.Code(email)), null, email).DeviceToken;
     }
 
     static HttpRes Config(string tok) { return Api.Req("GET", "/api/app/config", null, tok, 20000); }
@@ -52,7 +45,7 @@ public class ApiTests
             Assert.Equal(AuthKind.TwoFa, a.Kind);
             Assert.Equal(60, a.RetryAfter);
             Assert.Equal(AuthKind.Error, EmailAuth.SendClear(EmailAuth.TwoFaPath, EmailAuth.TwoFaBody(a.Ticket, "000000x"), null, null).Kind);
-            AuthRes ok = EmailAuth.SendClear(EmailAuth.TwoFaPath, EmailAuth.TwoFaBody(a.Ticket, Code(s, "ann@mail.test")), null, null);
+            AuthRes ok = EmailAuth.SendClear(EmailAuth.TwoFaPath, EmailAuth.TwoFaBody(a.Ticket, s.Code("ann@mail.test")), null, null);
             Assert.Equal(AuthKind.Ok, ok.Kind);
             Assert.DoesNotContain(Pw, s.Log());
             Assert.DoesNotContain(ok.DeviceToken, s.Log());
@@ -74,7 +67,7 @@ public class ApiTests
             Assert.Equal(em, reg.Email);
             // вход до подтверждения снова ведёт к коду
             Assert.Equal(AuthKind.NeedVerify, EmailAuth.SendClear(EmailAuth.LoginPath, EmailAuth.LoginBody(em, Pw), null, em).Kind);
-            AuthRes ok = EmailAuth.SendClear(EmailAuth.VerifyPath, EmailAuth.VerifyBody(em, Code(s, em)), null, em);
+            AuthRes ok = EmailAuth.SendClear(EmailAuth.VerifyPath, EmailAuth.VerifyBody(em, s.Code(em)), null, em);
             Assert.Equal(AuthKind.Ok, ok.Kind);
             Assert.Equal("email", Json.Str(ok.Me, "account"));
             Assert.Equal(AuthKind.Ok, EmailAuth.SendClear(EmailAuth.LoginPath, EmailAuth.LoginBody(em, Pw), null, em).Kind);

@@ -13,15 +13,13 @@ using Xunit;
 // The connection check through the real window (Opt.QuietUi) under Xvfb, signed in with paid access
 // against the server, relay and Binance Futures stand-ins, with a stand-in terminal (a shell loop)
 // that keeps a connection open to the proxy port.
-public class CheckViewTests : IDisposable
+public class CheckViewTests : WindowTest, IDisposable
 {
     const string Email = "check@example.org";
     readonly string dir = Path.Combine(Path.GetTempPath(), "dt-check-" + Guid.NewGuid().ToString("N"));
     readonly int relayPort = RouteTests.Free(), hy2Port = RouteTests.Free(), port = RouteTests.Free();
     readonly List<Process> procs = new List<Process>();
-    readonly ServerStandIn srv;
     Process relay;
-    MainForm f;
 
     public CheckViewTests()
     {
@@ -33,12 +31,7 @@ public class CheckViewTests : IDisposable
         Opt.Parse(new[] { "--data-dir", dir, "--api", srv.Url });
         Opt.QuietUi = true;
         File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"auto_start\": false, \"auto_update\": false, \"auto_direct\": false, \"port\": " + port + "}");
-        var reg = new Dictionary<string, object> { { "email", Email }, { "password", "password1" }, { "password2", "password1" }, { "consent", true } };
-        Assert.Equal(200, Api.Req("POST", "/api/app/register", reg, null, 5000).Code);
-        string code = System.Text.RegularExpressions.Regex.Match(srv.Log(), "почта для " + Email + ": код (\\d{6})").Groups[1].Value;
-        HttpRes r = Api.Req("POST", "/api/app/email/verify", new Dictionary<string, object> { { "email", Email }, { "code", code } }, null, 5000);
-        srv.Test("paid", new Dictionary<string, object> { { "user", Email }, { "days", 30 } });
-        Store.SaveToken(Json.Str(r.Json, "device_token"));
+        SignedIn(Email, 30);
         f = new MainForm(Settings.Load());
         f.Show();
         Until(() => Field<long>("lastRoute") >= 0, "маршрут работает", 40);
@@ -127,27 +120,6 @@ public class CheckViewTests : IDisposable
     void Again() { int seq = Field<int>("checkSeq"); Until(() => Field<int>("checkSeq") > seq && Res.Done, "повторная проверка", 40); }
     int Icon(string id) { return Get<StepIcon>("check_icon_" + id).State; }
     string Text(string name) { return Get<Label>(name).Text; }
-
-    T Get<T>(string name) where T : Control { return f.Controls.Find(name, true).OfType<T>().First(); }
-    T Field<T>(string name) { return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
-    void Call(string name) { typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(f, null); }
-    void Click(string name) { Click(Get<Control>(name)); }
-    static void Click(Control c)
-    {
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        for (int i = 0; i < 5; i++) { Application.DoEvents(); Thread.Sleep(10); }
-    }
-
-    static void Until(Func<bool> ok, string what, int sec = 20)
-    {
-        DateTime end = DateTime.Now.AddSeconds(sec);
-        while (!ok())
-        {
-            if (DateTime.Now > end) throw new Exception("не дождались: " + what + "\n" + string.Join("\n", Log.Tail(25)));
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
 
     Process Relay()
     {

@@ -11,12 +11,10 @@ using Xunit;
 
 // The window's jobs, one test a job: the real MainForm (Opt.QuietUi) under Xvfb against the server
 // stand-in, controls found by their Name, private state read by reflection.
-public class MainFormTests : IDisposable
+public class MainFormTests : WindowTest, IDisposable
 {
     static readonly int relayPort = RouteTests.Free();   // входы в настройках сервера: relay.py --tcp
-    readonly ServerStandIn srv;
     readonly string dir = Path.Combine(Path.GetTempPath(), "dt-win-" + Guid.NewGuid().ToString("N"));
-    MainForm f;
 
     public MainFormTests()
     {
@@ -41,55 +39,10 @@ public class MainFormTests : IDisposable
         Pump();
     }
 
-    static void Pump() { for (int i = 0; i < 5; i++) { Application.DoEvents(); Thread.Sleep(10); } }
-
-    void Until(Func<bool> ok, string what, int sec = 20)
-    {
-        DateTime end = DateTime.Now.AddSeconds(sec);
-        while (!ok())
-        {
-            if (DateTime.Now > end) throw new Exception("не дождались: " + what + "\n" + string.Join("\n", Log.Tail(25)));
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
-    T Get<T>(string name) where T : Control { return f.Controls.Find(name, true).OfType<T>().First(); }
-    T Field<T>(string name) { return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
-    object Call(string name) { return typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(f, null); }
     string View { get { return Field<string>("view"); } }
     string Token { get { return Field<string>("token"); } }
 
-    void Click(string name) { Click(Get<Control>(name)); }
-    static void Click(Control c)
-    {
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        Pump();
-    }
     void Put(string name, string text) { Get<TextBox>(name).Text = text; }
-
-    string Code(string email)
-    {
-        MatchCollection m = Regex.Matches(srv.Log(), "почта для " + Regex.Escape(email) + ": код (\\d{6})");
-        return m.Count > 0 ? m[m.Count - 1].Groups[1].Value : null;
-    }
-
-    // A verified e-mail account made through the program's own Api, as another computer would: its device token.
-    string Account(string email)
-    {
-        var body = new Dictionary<string, object> { { "email", email }, { "password", "password1" }, { "password2", "password1" }, { "consent", true } };
-        Assert.Equal(200, Api.Req("POST", "/api/app/register", body, null, 5000).Code);
-        HttpRes r = Api.Req("POST", "/api/app/email/verify", new Dictionary<string, object> { { "email", email }, { "code", Code(email) } }, null, 5000);
-        return Json.Str(r.Json, "device_token");
-    }
-
-    // Signed in on this computer with the token of a fresh account, paid for the given days.
-    void SignedIn(string email, double days)
-    {
-        string tok = Account(email);
-        srv.Test("paid", new Dictionary<string, object> { { "user", email }, { "days", days } });
-        Store.SaveToken(tok);
-    }
 
     // Another computer signed in to the same account: its device token.
     static string OtherDevice(string email)
@@ -104,7 +57,7 @@ public class MainFormTests : IDisposable
     // замер по таймеру — не дожидаясь интервала
     bool MeasureNow()
     {
-        if (!Field<bool>("measuring")) typeof(MainForm).GetField("nextMeasure", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, DateTime.MinValue);
+        if (!Field<bool>("measuring")) Due("nextMeasure");
         return true;
     }
 
@@ -142,7 +95,7 @@ public class MainFormTests : IDisposable
         Click("lf_submit");
         Until(() => Field<string>("loginMode") == "code", "шаг кода");
         Assert.Equal("", Get<TextBox>("lf_pass").Text);
-        Put("lf_code", Code("reg@example.org"));
+        Put("lf_code", srv.Code("reg@example.org"));
         Click("lf_submit");
         Until(() => Token != null && View == "main", "вход после кода");
         Assert.Contains("@user1", Field<Label>("vAccount").Text);

@@ -47,6 +47,13 @@ sealed class ServerStandIn : IDisposable
         catch (IOException) { return ""; }
     }
 
+    // the last code the stand-in "mailed" to this address, or null
+    public string Code(string email)
+    {
+        MatchCollection m = Regex.Matches(Log(), "почта для " + Regex.Escape(email) + @": код (\d{6})");
+        return m.Count > 0 ? m[m.Count - 1].Groups[1].Value : null;
+    }
+
     // POST /test/NAME with a JSON body; returns the answer's JSON.
     public object Test(string name, object body)
     {
