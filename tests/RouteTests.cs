@@ -328,7 +328,8 @@ public class RouteTests : IDisposable
         Store.WriteAtomic(Route.CfgPath, Json.Write(cfg));
     }
 
-    static string Root()
+    // the checkout: the folder above the tests' build that holds stubs/
+    internal static string Root()
     {
         string d = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(d, "stubs", "relay.py"))) d = Path.GetDirectoryName(d.TrimEnd('/'));

@@ -26,8 +26,7 @@ sealed class ServerStandIn : IDisposable
 
     public ServerStandIn(string args = "")
     {
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "server.py"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+        string root = RouteTests.Root();
         LogPath = Path.Combine(Path.GetTempPath(), "dt-server-" + Guid.NewGuid().ToString("N") + ".log");
         proc = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", "server.py") + "\" --port 0 --log \"" + LogPath + "\" " + args)
             { UseShellExecute = false, RedirectStandardOutput = true });
