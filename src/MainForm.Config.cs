@@ -167,7 +167,7 @@ internal partial class MainForm : Form, IMessageFilter {
         // lastConfigAt feeds the KickConfig spacing rule and cfgStarted feeds the stuck-request
         // watch in CfgWatch.
         cfgBusy = true; lastConfigAt = cfgStarted = DateTime.Now;
-        int seq = Fix2412.NewCfgReq(ref cfgSeq, ref kickWhy, why); // ответ узнаётся по номеру
+        int seq = CfgRules.NewCfgReq(ref cfgSeq, ref kickWhy, why); // ответ узнаётся по номеру
         // The token is captured so that a reply to a token replaced by sign-out or a new sign-in
         // is not applied.
         string tok = token;
@@ -179,7 +179,7 @@ internal partial class MainForm : Form, IMessageFilter {
             Post(delegate {
                 // Replies are matched by sequence number; a reply to an older request must not
                 // clear the busy flag of the newer one.
-                if (!Fix2412.OwnCfgReply(seq, cfgSeq)) { // поздний ответ — уже идёт новый запрос
+                if (!CfgRules.OwnCfgReply(seq, cfgSeq)) { // поздний ответ — уже идёт новый запрос
                     Log.W("настройки: поздний ответ (" + Api.Describe(r) + ") — уже идёт новый запрос, этот не применяем");
                     return;
                 }
@@ -540,9 +540,9 @@ internal partial class MainForm : Form, IMessageFilter {
             var body = new Dictionary<string, object> { { "os", "win" }, { "name", Environment.MachineName }, { "version", "2.4.12" } };
             HttpRes r = Api.Req("POST", "/api/app/login/start", body, null, 15000);
             Post(delegate {
-                if (!Fix2412.LoginStartFresh(seq, lfSeq, token != null) || gen != loginStartGen) {
+                if (!CfgRules.LoginStartFresh(seq, lfSeq, token != null) || gen != loginStartGen) {
                     Log.W("вход: ответ login/start (" + Api.Describe(r) + ") пришёл после входа другим способом, отправки формы, сброса формы или начала нового входа — не применяем");
-                    if (Fix2412.StaleStartButtons(gen, loginStartGen, lfBusy)) SetLoginButtons(true);
+                    if (CfgRules.StaleStartButtons(gen, loginStartGen, lfBusy)) SetLoginButtons(true);
                     return;
                 }
                 string t = Json.Str(r.Json, "token");

@@ -249,13 +249,13 @@ internal partial class MainForm : Form, IMessageFilter {
         string why = "после сна — повтор: замер прошёл, сеть есть";
         int deferred = resumeRetry.Deferred;
         resumeRetry.Try(now, cfgError != null, r >= 0 || d >= 0, cfgBusy, token != null,
-            (now - lastConfigAt).TotalSeconds, delegate { KickConfig(why, true); return Fix2412.KickStarted(cfgBusy, kickWhy, why); });
+            (now - lastConfigAt).TotalSeconds, delegate { KickConfig(why, true); return CfgRules.KickStarted(cfgBusy, kickWhy, why); });
         if (resumeRetry.Deferred == 1 && deferred == 0)    // сообщение — только на переходе в «отложен», не на каждом тике
             Log.W("настройки: повтор после сна отложен (принудительный запрос был недавно) — попробуем снова через " + 30 + " с");
     }
     private void CfgStuckAfter(DateTime now) {             // зависший прежний запрос: заново сразу, а не через 10 мин
         bool cleared;
-        bool asked = Fix2412.StuckAfter(ref cfgAgain, ref kickWhy, token != null, out cleared);
+        bool asked = CfgRules.StuckAfter(ref cfgAgain, ref kickWhy, token != null, out cleared);
         if (cleared) ResumeRetrySet();
         if (!asked) return;
         nextConfig = now;

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 // Api with the server stand-in, through the program's own callers: EmailAuth, Revoker, the config
-// parsers of safe.cs and QualityReport.
+// parsers of Safe.cs and QualityReport.
 public class ApiTests
 {
     const string Pw = "secret-pass-1";

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 
-internal static class Fix2412 {
+internal static class CfgRules {
   public const string ResumeWhy = "после сна";
   public const int RetryEverySec = 30;
 
   // After sleep the device states read True in the same frame sleep is
-  // reported, so the #62 confirm timer can bail before anything is done. A
+  // reported, so the wait in ResumeTick can bail before anything is done. A
   // kick that fails is re-armed after RetryEverySec.
   public class ResumeRetry {
     public bool Pending;
@@ -15,7 +15,7 @@ internal static class Fix2412 {
 
     public bool Try(DateTime now, bool cfgFailed, bool measuredOk, bool busy,
                     bool signedIn, double sinceCfgSec, Func<bool> kick) {
-      // The error check is here, not in RouteWatchTick: that tick runs several
+      // The error check is here, not in ResumeRetryTick: that tick runs several
       // seconds after device states settle, so by then the route can be down
       // again and gating on it would leave the retry pending forever.
       if (!Pending) return false;
