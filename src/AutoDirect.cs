@@ -95,7 +95,7 @@ internal class AutoDirect {
         // return early, and once ProbeOk reaches 3 it keeps growing. The first successful probe
         // after the stay ends therefore returns. Example: probes at 15, 30 and 45 s reach 3, but
         // 45 s is under 60 s, so the return happens at the 60 s probe.
-        if (ProbeOk < 3 || (now - Since) < MinStayNow) return AdAct.None;
+        if (ProbeOk < AD_BACK || (now - Since) < MinStayNow) return AdAct.None;
         return AdAct.Return;
     }
 

@@ -274,7 +274,7 @@ internal class CheckData {
     public long RouteMs = -2;         // ответ сайта через маршрут (-1 не ответил)
     public List<string> Apps = new List<string>();
     public int Conns = -2;
-    public int Port = 1081;
+    public int Port = Opt.DefaultPort1081;
     public CheckData() {
     }
 }

@@ -22,7 +22,7 @@ internal static class EmailAuth
     static Dictionary<string, object> Dev(Dictionary<string, object> b)
     {
         // Written after the caller's keys, so these three always overwrite same-named ones.
-        b["name"] = Environment.MachineName; b["os"] = "win"; b["version"] = "2.4.12";
+        b["name"] = Environment.MachineName; b["os"] = "win"; b["version"] = Opt.Version;
         return b;
     }
 

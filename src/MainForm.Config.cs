@@ -219,8 +219,8 @@ internal partial class MainForm : Form, IMessageFilter {
         // count of forced requests.
         cfgKick.Took(now, force);
         Log.W("настройки: запрос " + why +
-            (cfgKick.Gap > 5 ? " (следующий повод — не раньше " + cfgKick.Gap + " мин)" : "") +
-            (force ? " (принудительных за час: " + cfgKick.ForcedLastHour(now) + " из 6)" : ""));
+            (cfgKick.Gap > CfgKick.GapMin ? " (следующий повод — не раньше " + cfgKick.Gap + " мин)" : "") +
+            (force ? " (принудительных за час: " + cfgKick.ForcedLastHour(now) + " из " + CfgKick.ForceMaxHour + ")" : ""));
         FetchConfig(why);
     }
     private void CfgWatch(DateTime now) {
@@ -537,7 +537,7 @@ internal partial class MainForm : Form, IMessageFilter {
         int seq = lfSeq;    // ответ login/start, пришедший уже при другом входе, не применяется
         int gen = ++loginStartGen;
         ThreadPool.QueueUserWorkItem(delegate {
-            var body = new Dictionary<string, object> { { "os", "win" }, { "name", Environment.MachineName }, { "version", "2.4.12" } };
+            var body = new Dictionary<string, object> { { "os", "win" }, { "name", Environment.MachineName }, { "version", Opt.Version } };
             HttpRes r = Api.Req("POST", "/api/app/login/start", body, null, 15000);
             Post(delegate {
                 if (!CfgRules.LoginStartFresh(seq, lfSeq, token != null) || gen != loginStartGen) {

@@ -17,7 +17,7 @@ internal partial class MainForm {
         var card = new Card();
         loginCard = card;                                 // ссылка в поле: нужна раскладке
         card.BackColor = t.Bg;
-        card.SetBounds(D(16), 0, D(448), D(mainH - 16));
+        card.SetBounds(D(16), 0, D(IW), D(mainH - 16));
 
         lLogo = new PictureBox {                          // Щит на зелёном квадрате
             BackColor = t.Card,
@@ -442,7 +442,7 @@ internal partial class MainForm {
         // The password fields are cleared as soon as the request body is built, so the password
         // does not stay on screen while the request runs.
         fPass.Box.Text = ""; fPass2.Box.Text = "";
-        string path = reg ? "/api/app/register" : "/api/app/login/email";
+        string path = reg ? EmailAuth.RegisterPath : EmailAuth.LoginPath;
         LfBusy(true);
         // The attempt number is captured here, after FormTakesLogin has raised it. A reply is
         // applied only if no reset or newer attempt has raised lfSeq since.
@@ -462,7 +462,7 @@ internal partial class MainForm {
         if (lfTicket == null && lfVerifyEmail == null) { ShowEmailForm("email"); return; }
         fCode.Box.Text = "";
         var body = lfTicket != null ? EmailAuth.TwoFaBody(lfTicket, code) : EmailAuth.VerifyBody(lfVerifyEmail, code);
-        string path = lfTicket != null ? "/api/app/login/2fa" : "/api/app/email/verify";
+        string path = lfTicket != null ? EmailAuth.TwoFaPath : EmailAuth.VerifyPath;
         // em is null for a login ticket. SendClear then gets no address, just as in the resend
         // call.
         string em = lfVerifyEmail;
@@ -497,7 +497,7 @@ internal partial class MainForm {
         // same number would still be applied.
         int seq = lfSeq;                                                // на часы: см. LoginFormReset
         ThreadPool.QueueUserWorkItem(delegate {
-            var r = EmailAuth.SendClear("/api/app/email/resend", body, null, em);
+            var r = EmailAuth.SendClear(EmailAuth.ResendPath, body, null, em);
             Post((MethodInvoker)delegate { LfDone(seq, r, em, "resend"); });
         });
     }
@@ -540,7 +540,7 @@ internal partial class MainForm {
                 lfTicket = r.Ticket; lfVerifyEmail = null;
                 lfMail = r.Email;
                 // With no RetryAfter from the server, resend stays locked for 60 seconds.
-                lfResendAt = now.AddSeconds(r.RetryAfter > 0 ? r.RetryAfter : 60);
+                lfResendAt = now.AddSeconds(r.RetryAfter > 0 ? r.RetryAfter : EmailAuth.ResendDefault);
                 lfCodeSent = true;
                 loginMode = "code";
                 SetLoginStatus(null);
@@ -555,7 +555,7 @@ internal partial class MainForm {
                 // Письмо не ушло: ждать повтора незачем, и экран не должен
                 // показывать «Мы отправили код».
                 lfResendAt = r.RetryAfter > 0 ? now.AddSeconds(r.RetryAfter)
-                    : (r.CodeSent ? now.AddSeconds(60) : now);
+                    : (r.CodeSent ? now.AddSeconds(EmailAuth.ResendDefault) : now);
                 loginMode = "code";
                 lfCodeSent = r.CodeSent;
                 if (!r.CodeSent) {
@@ -571,7 +571,7 @@ internal partial class MainForm {
             case AuthKind.Sent:                                   // «Отправить ещё раз» сработало
                 if (r.Email != null) lfMail = r.Email;
                 lfCodeSent = true;
-                lfResendAt = now.AddSeconds(r.RetryAfter > 0 ? r.RetryAfter : 60);
+                lfResendAt = now.AddSeconds(r.RetryAfter > 0 ? r.RetryAfter : EmailAuth.ResendDefault);
                 SetLoginStatus(new Msg("lf_code_sent", lfMail ?? ""));
                 break;
             case AuthKind.Limited:                                // попыток слишком много

@@ -82,8 +82,8 @@ internal partial class MainForm : Form, IMessageFilter
         AdAct act = ad.OnProbe(now, p >= 0);
         Log.W("автопереход: проба " + (p >= 0 ? p + " мс" : "нет ответа (" + err + ")")
             + ", напрямую " + (d >= 0 ? d + " мс" : "нет ответа")
-            + ", ответов подряд " + ad.ProbeOk + (ad.ProbeOk < 3 ? " из " + 3 : "")
-            + (act == AdAct.None && ad.ProbeOk >= 3 ? " — ждём выдержку " + (int)ad.MinStayNow.TotalSeconds + " с (напрямую " + (int)(now - ad.Since).TotalSeconds + " с)" : ""));
+            + ", ответов подряд " + ad.ProbeOk + (ad.ProbeOk < AutoDirect.AD_BACK ? " из " + AutoDirect.AD_BACK : "")
+            + (act == AdAct.None && ad.ProbeOk >= AutoDirect.AD_BACK ? " — ждём выдержку " + (int)ad.MinStayNow.TotalSeconds + " с (напрямую " + (int)(now - ad.Since).TotalSeconds + " с)" : ""));
         nextMeasure = now.AddSeconds(Interval());
         // Проба не отвечает, а напрямую ответ есть — подтянем конфиг.
         if (p < 0 && d >= 0) KickConfig("по сбою маршрута", false);
@@ -145,8 +145,8 @@ internal partial class MainForm : Form, IMessageFilter
         if (r < 0 || failsBefore > 0)
             Log.W("замер: " + (proxy ? "прокси (маршрут выкл.) " : (ud ? "маршрут (UDP) " : "маршрут ")) + (r >= 0 ? r + " мс" : "нет ответа (" + err + ")")
                 + ", напрямую " + (d >= 0 ? d + " мс" : "нет ответа")
-                + ((adEligible && r < 0 && ud) ? ", провалов UDP подряд " + ad.UdpFails + (ad.UdpFails >= 3 && d < 0 ? " — напрямую тоже нет ответа, остаёмся на UDP" : " из " + 3) : "")
-                + ((adEligible && r < 0 && !ud) ? ", провалов подряд " + ad.Fails + (ad.Fails >= 3 && d < 0 ? " — напрямую тоже нет ответа, напрямую не переходим" : " из " + 3) : ""));
+                + ((adEligible && r < 0 && ud) ? ", провалов UDP подряд " + ad.UdpFails + (ad.UdpFails >= AutoDirect.UDP_FAILS && d < 0 ? " — напрямую тоже нет ответа, остаёмся на UDP" : " из " + AutoDirect.UDP_FAILS) : "")
+                + ((adEligible && r < 0 && !ud) ? ", провалов подряд " + ad.Fails + (ad.Fails >= AutoDirect.AD_FAILS && d < 0 ? " — напрямую тоже нет ответа, напрямую не переходим" : " из " + AutoDirect.AD_FAILS) : ""));
 
         nextMeasure = now.AddSeconds(Interval());
         // In proxy mode (route off) a failure does not ask for a new config, since the route
@@ -207,7 +207,7 @@ internal partial class MainForm : Form, IMessageFilter
             {
                 string found = null;
                 // Only the first IPv4 address is kept; a lookup error keeps the previous fapiIp.
-                try { foreach (IPAddress ip in Dns.GetHostAddresses("fapi.binance.com")) { if (ip.AddressFamily == AddressFamily.InterNetwork) { found = ip.ToString(); break; } } } catch { }
+                try { foreach (IPAddress ip in Dns.GetHostAddresses(Route.Fapi)) { if (ip.AddressFamily == AddressFamily.InterNetwork) { found = ip.ToString(); break; } } } catch { }
                 Post(delegate { fapiBusy = false; if (found != null) fapiIp = found; });
             });
         }
@@ -547,7 +547,7 @@ internal partial class MainForm : Form, IMessageFilter
         else if (on && ad.Active)
         {
             title = L.T("hero_on"); status = L.T("hero_ad"); col = t.Warn;
-            detail = route.LastError ?? L.F("hero_ad_detail", Math.Min(ad.ProbeOk, 3), 3);
+            detail = route.LastError ?? L.F("hero_ad_detail", Math.Min(ad.ProbeOk, AutoDirect.AD_BACK), AutoDirect.AD_BACK);
             ic = icoWait;
         }
         else if (state == 2)

@@ -119,12 +119,12 @@ internal partial class MainForm : Form, IMessageFilter
       if (notice.Visible)
       {
          // the corner button takes its width from the bar, the rest is padding
-         int tw = (noticeBtn.Visible ? D(448) - noticeBtn.Width - D(9) : D(448)) - D(26);
+         int tw = (noticeBtn.Visible ? D(IW) - noticeBtn.Width - D(9) : D(IW)) - D(26);
          Size tsz = Ui.Measure(noticeText.Text, noticeText.Font, Math.Max(D(80), tw));
          int th = tsz.Height;
          bool cons = noticeConsentRow;
          TrialRowBox tr = cons ? TrialRowLayout(noticeConsentText, noticeTerms, tw, th) : null;
-         notice.SetBounds(D(16), y, D(448), cons ? tr.H : NoticeRowH(th));
+         notice.SetBounds(D(16), y, D(IW), cons ? tr.H : NoticeRowH(th));
          // the button is kept centered on the row whatever its height
          noticeBtn.Location = new Point(notice.Width - noticeBtn.Width - D(9), (notice.Height - noticeBtn.Height) / 2);
          if (cons)
@@ -315,7 +315,7 @@ internal partial class MainForm : Form, IMessageFilter
    // The ports listened on: the user's one, and 1080 beside it while it is held.
    private int[] ProxyPorts()
    {
-      return Route.Ports(st.Port, route.Has1080 ? 1080 : 0);
+      return Route.Ports(st.Port, route.Has1080 ? Opt.Port1080 : 0);
    }
 
    // The 1080 leg of the listeners: none when not wanted; while running, only if 1080 is
@@ -327,8 +327,8 @@ internal partial class MainForm : Form, IMessageFilter
       if (!route.Want1080) return 0;
       // While running, 1080 is not probed again, since the listener may hold it itself. It is kept
       // only if it is already held.
-      if (route.Running) return route.Has1080 ? 1080 : 0;
-      return Route.Port1080Free() ? 1080 : 0;
+      if (route.Running) return route.Has1080 ? Opt.Port1080 : 0;
+      return Route.Port1080Free() ? Opt.Port1080 : 0;
    }
 
    // A remembered entry that the key no longer offers is reset to "auto" without a notice.
@@ -377,7 +377,7 @@ internal partial class MainForm : Form, IMessageFilter
       report.AutoDirectEnter(DateTime.UtcNow);
       // The previous probe result is dropped, so results from before the switch are not counted.
       lastProbe = null;
-      Log.W("автопереход напрямую: маршрут не ответил " + 3 + " раза подряд (" + (lastRouteErr ?? "?") + "), напрямую " + d + " мс — терминал идёт напрямую, проверяем входы пробой");
+      Log.W("автопереход напрямую: маршрут не ответил " + AutoDirect.AD_FAILS + " раза подряд (" + (lastRouteErr ?? "?") + "), напрямую " + d + " мс — терминал идёт напрямую, проверяем входы пробой");
       ApplyConfig("автопереход напрямую");
       failNotified = false;
       Notify(new Msg("b_ad_down"), new Msg("b_ad_down_text"), ToolTipIcon.Warning);
@@ -457,7 +457,7 @@ internal partial class MainForm : Form, IMessageFilter
 
    private void ReturnToRoute(long p)
    {
-      LeaveAutoDirect("маршрут вернулся: проба ответила " + 3 + " раза подряд, последний " + p + " мс");
+      LeaveAutoDirect("маршрут вернулся: проба ответила " + AutoDirect.AD_BACK + " раза подряд, последний " + p + " мс");
       ApplyConfig("маршрут вернулся"); // sslocal with the entries comes back
       Notify(new Msg("b_route_back"), new Msg("b_ad_back_text", p), ToolTipIcon.Info);
    }
@@ -494,7 +494,7 @@ internal partial class MainForm : Form, IMessageFilter
       ad.FallToTcp(DateTime.Now);
       report.UdpFallback();
       hour.Clear();
-      Log.W("UDP не проходит: замер через маршрут не ответил " + 3 + " раза подряд (" + (lastRouteErr ?? "?") + "), напрямую " + d + " мс — обычный режим (sslocal, TCP); снова UDP — при смене сети, перезапуске, переключателе");
+      Log.W("UDP не проходит: замер через маршрут не ответил " + AutoDirect.UDP_FAILS + " раза подряд (" + (lastRouteErr ?? "?") + "), напрямую " + d + " мс — обычный режим (sslocal, TCP); снова UDP — при смене сети, перезапуске, переключателе");
       ApplyConfig("UDP не проходит — обычный режим");
       Notify(new Msg("b_udp_down"), new Msg("b_udp_down_text"), ToolTipIcon.Warning);
    }

@@ -28,24 +28,24 @@ internal partial class MainForm : Form, IMessageFilter {
     }
     private void BuildUdpRow() {
         Theme t = Ui.T;
-        udpCard = new Card { Name = "udp_row", BackColor = t.Bg, Size = new Size(D(448), D(udpRowH)) };
+        udpCard = new Card { Name = "udp_row", BackColor = t.Bg, Size = new Size(D(UdpRowRules.CardW), D(udpRowH)) };
         udpTitle = Lbl(udpCard, L.T("s_udp"), Ui.F(9.75f), t.Text, 16, 10, 416, 20);
         udpSub = Lbl(udpCard, "", Ui.F(8.25f), t.Muted, 16, 31, 416, 18);
         udpSub.AutoEllipsis = false;                       // длинный текст не режется
         udpOff = Btn(udpCard, L.T("u_btn_off"), "udp_off", 1, UdpOffClick);
-        udpOff.Pad = 20;
+        udpOff.Pad = UdpRowRules.BtnPad;
         udpOff.Width = udpOff.PreferredW;
-        udpOff.Height = D(30);
+        udpOff.Height = D(UdpRowRules.BtnH);
         udpOff.Visible = false;
         // в подсказке нет авто-«…»; высоту считаем явно от ширины
         udpHintText = Lbl(udpCard, "", Ui.F(8.75f), t.Text, 16, 34, 416, 18);
         udpHintText.AutoEllipsis = false;                  // разворачивается вниз, а не режется
         udpHintText.Visible = false;
         udpHintOn = Btn(udpCard, "", "udp_hint_on", 0, UdpHintOn);
-        udpHintOn.Pad = 20;
+        udpHintOn.Pad = UdpRowRules.BtnPad;
         udpHintOn.Visible = false;
         udpHintLater = Btn(udpCard, L.T("u_hint_later"), "udp_hint_later", 1, UdpHintLater);
-        udpHintLater.Pad = 20;
+        udpHintLater.Pad = UdpRowRules.BtnPad;
         udpHintLater.Width = udpHintLater.PreferredW;
         udpHintLater.Visible = false;
         udpCard.Visible = false;                            // без подписки строки нет вовсе
@@ -58,8 +58,8 @@ internal partial class MainForm : Form, IMessageFilter {
         Theme t = Ui.T;
         int kind = UdpRowRules.RowKind(token != null, st.UdpMode, udpHint != null, UdpEntries().Count,
             File.Exists(Route.SbPath), HintLaterAt(), NoticeRules.Now());
-        bool ask = kind == 1, on = kind == 2;
-        int h = 59;
+        bool ask = kind == UdpRowRules.RowHint, on = kind == UdpRowRules.RowOn;
+        int h = UdpRowRules.H1;
         udpTitle.Text = on ? L.T("u_on_title") : L.T("s_udp");
         udpSub.Visible = on;
         udpOff.Visible = on;
@@ -70,8 +70,8 @@ internal partial class MainForm : Form, IMessageFilter {
             string txt = L.T(sk);
             if (udpSub.Text != txt) udpSub.Text = txt;              // по изменению, не на тике
             udpSub.ForeColor = UdpRowRules.SubWarn(sk) ? t.Warn : t.Muted;
-            udpTitle.Width = udpSub.Width = D(448) - D(16) - udpOff.Width - D(16) - D(16);
-            h = UdpRowRules.Lines(txt, udpSub.Font, udpSub.Width) > 1 ? 75 : 59;   // длинная подпись — вторая строка
+            udpTitle.Width = udpSub.Width = D(UdpRowRules.CardW) - D(UdpRowRules.Pad) - udpOff.Width - D(UdpRowRules.Gap) - D(UdpRowRules.Pad);
+            h = UdpRowRules.Lines(txt, udpSub.Font, udpSub.Width) > 1 ? UdpRowRules.H2 : UdpRowRules.H1;   // длинная подпись — вторая строка
         }
         else udpTitle.Width = D(416);
         if (ask) {
@@ -103,23 +103,23 @@ internal partial class MainForm : Form, IMessageFilter {
     }
     private int LayoutUdpRow(int y) {                       // раскладка внутри панели; возвращает следующий y
         if (udpCard == null) return y;
-        bool vis = udpKind != 0;
+        bool vis = udpKind != UdpRowRules.RowNone;
         udpCard.Visible = vis;
         if (!vis) return y;
-        udpCard.SetBounds(D(16), D(y), D(448), D(udpRowH));
+        udpCard.SetBounds(D(16), D(y), D(UdpRowRules.CardW), D(udpRowH));
         udpSub.Height = D(udpRowH - 31 - 8);
         udpOff.Location = new Point(udpCard.Width - D(16) - udpOff.Width, (D(udpRowH) - udpOff.Height) / 2);
-        if (udpKind == 1) {                                 // подсказка: текст сверху, действия — своей строкой
+        if (udpKind == UdpRowRules.RowHint) {                                 // подсказка: текст сверху, действия — своей строкой
             int oy = 34 + udpHintTextH + 8;
             udpHintText.SetBounds(D(16), D(34), D(416), D(udpHintTextH));
-            udpHintOn.SetBounds(D(16), D(oy), udpHintOn.Width, D(30));
-            udpHintLater.SetBounds(udpHintOn.Right + D(8), D(oy), udpHintLater.Width, D(30));
+            udpHintOn.SetBounds(D(16), D(oy), udpHintOn.Width, D(UdpRowRules.BtnH));
+            udpHintLater.SetBounds(udpHintOn.Right + D(8), D(oy), udpHintLater.Width, D(UdpRowRules.BtnH));
         }
         return y + udpRowH + 12;
     }
     private void UdpOffClick() {
         if (!st.UdpMode) { RefreshUdpRow(); return; }
-        UdpToggled(null, false, "главный экран");
+        UdpToggled(null, false, UdpRowRules.FromMain);
     }
     // задать режим UDP с известной причиной: из свитча (tg = он) или из строки «Выключить» на главном (tg = null)
     private void UdpToggled(Toggle tg, bool on, string from) {
@@ -178,7 +178,7 @@ internal partial class MainForm : Form, IMessageFilter {
     private void UdpHintOn() {
         if (udpHint == null) return;
         Log.W("подсказка UDP: нажато «" + udpHint.Button + "» (" + udpHint.Kind + ":" + udpHint.Id + ")");
-        UdpToggled(null, true, "подсказка");        // UDP в одну сторону — здесь только «включить»
+        UdpToggled(null, true, UdpRowRules.FromHint);        // UDP в одну сторону — здесь только «включить»
     }
     private void UdpHintLater() { if (udpHint != null) { HintLater("«Позже»"); RefreshUdpRow(); } }
     // кнопка «Позже» и «Выключить» на главном — одно и то же: напомнить не раньше чем через сутки
@@ -233,7 +233,7 @@ internal partial class MainForm : Form, IMessageFilter {
     // если запрос настроек «после сна» не прошёл (сеть после сна ещё не поднялась),
     // повторяем его один раз — при первом удачном замере.
     private void ResumeRetryMark() {
-        if (kickWhy != "после сна") return;
+        if (kickWhy != CfgRules.ResumeWhy) return;
         kickWhy = null;
         ResumeRetrySet();
     }
@@ -251,7 +251,7 @@ internal partial class MainForm : Form, IMessageFilter {
         resumeRetry.Try(now, cfgError != null, r >= 0 || d >= 0, cfgBusy, token != null,
             (now - lastConfigAt).TotalSeconds, delegate { KickConfig(why, true); return CfgRules.KickStarted(cfgBusy, kickWhy, why); });
         if (resumeRetry.Deferred == 1 && deferred == 0)    // сообщение — только на переходе в «отложен», не на каждом тике
-            Log.W("настройки: повтор после сна отложен (принудительный запрос был недавно) — попробуем снова через " + 30 + " с");
+            Log.W("настройки: повтор после сна отложен (принудительный запрос был недавно) — попробуем снова через " + CfgRules.RetryEverySec + " с");
     }
     private void CfgStuckAfter(DateTime now) {             // зависший прежний запрос: заново сразу, а не через 10 мин
         bool cleared;

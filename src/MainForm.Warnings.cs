@@ -54,7 +54,7 @@ partial class MainForm {
     void CopyAddr() {                       // «Копировать» в строке «Терминал должен подключаться через»
         // The port is 1080 when the route holds it, otherwise the settings port, which matches the
         // address in the table.
-        string addr = VpnWarn.Addr(route.Has1080 ? 1080 : st.Port);   // адрес точно такой, как в таблице
+        string addr = VpnWarn.Addr(route.Has1080 ? Opt.Port1080 : st.Port);   // адрес точно такой, как в таблице
         if (Opt.QuietUi) { Log.W("адрес для терминала: «Копировать» (тихий режим, буфер обмена не тронут): " + addr); }
         else {
             try { Clipboard.SetText(addr); Log.W("адрес для терминала скопирован: " + addr); }
@@ -156,7 +156,7 @@ partial class MainForm {
             vpnShort.Text = L.T(pick.ShortKey);
             vpnTitle.Visible = vpnBody.Visible = vpnCheckBtn.Visible = vpnOkBtn.Visible = !col;   // свёрнутая — только короткая строка, без кнопок
             vpnShort.Visible = col; vpnBox.Cursor = col ? Cursors.Hand : Cursors.Default;
-            int w = D(448) - D(32);   // ширина текста внутри плашки
+            int w = D(IW) - D(32);   // ширина текста внутри плашки
             if (col) { h = 38; vpnShort.SetBounds(D(16), 0, w, D(h)); }
             else {
                 int bodyH = Ui.Measure(vpnBody.Text, vpnBody.Font, w).Height + D(4);
@@ -359,7 +359,7 @@ partial class MainForm {
     void Quit() { if (quitting) return; Shutdown(); Application.Exit(); }
     string DiagReport(bool forServer = false) {             // forServer: отчёт уходит на сервер — без списка терминалов и адреса прокси
         var sb = new System.Text.StringBuilder();
-        sb.AppendLine(L.F("d_title", "2.4.12", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")));
+        sb.AppendLine(L.F("d_title", Opt.Version, DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")));
         sb.AppendLine("Windows: " + WinVersion() + (Environment.Is64BitOperatingSystem ? L.T("d_64") : ""));
         // The user profile path is replaced by %USERPROFILE%, which keeps the user name out of the
         // report.

@@ -532,7 +532,7 @@ internal class QualityReport
         }
         Dictionary<string, object> ad = new Dictionary<string, object>();
         // Capped at one hour to match the window ceiling.
-        ad["sec"] = (int)Math.Min(3600d, adSec);
+        ad["sec"] = (int)Math.Min(EveryMax, adSec);
         ad["in"] = adIn;
         report["ad"] = ad;
 

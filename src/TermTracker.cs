@@ -28,12 +28,12 @@ class TermTracker {
             if (c.State != t.Cand) { t.Cand = c.State; t.CandSince = now; }
             bool bad = Terminals.Bad(c.State);
             if (!bad) t.Shown = c.State;
-            else if (t.Shown != c.State && (now - t.CandSince).TotalSeconds >= 20) t.Shown = c.State;
+            else if (t.Shown != c.State && (now - t.CandSince).TotalSeconds >= Terminals.HoldBadSeconds) t.Shown = c.State;
             // устойчивость отказа — по настоящему состоянию, уведомление — по показанному
             if (bad) { if (t.BadSince == DateTime.MinValue) { t.BadSince = now; t.Notified = false; } }
             else { t.BadSince = DateTime.MinValue; t.Notified = false; }
-            if (bad && Terminals.Bad(t.Shown) && !t.Notified && (now - t.BadSince).TotalSeconds >= 60
-                && (now - t.LastNotify).TotalMinutes >= 10) {
+            if (bad && Terminals.Bad(t.Shown) && !t.Notified && (now - t.BadSince).TotalSeconds >= Terminals.NotifyAfterSeconds
+                && (now - t.LastNotify).TotalMinutes >= Terminals.NotifyEveryMinutes) {
                 t.Notified = true; t.LastNotify = now;
                 TermInfo q = c.Copy(); q.State = t.Shown; notify.Add(q);
             }

@@ -591,7 +591,7 @@ static class Terminals {
     /// </summary>
     public static string ScanReport(int[] ports) {
         var sb = new StringBuilder();
-        sb.AppendLine("DalroTec 2.4.12 --term-scan " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": "
+        sb.AppendLine("DalroTec " + Opt.Version + " --term-scan " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": "
             + (ports.Length > 1 ? "порты прокси " : "порт прокси ")
             + string.Join(", ", Array.ConvertAll(ports, x => x.ToString()))
             + ", режим маршрута — on");
