@@ -7,9 +7,9 @@ using System.Text;
 // orders/proxy; при каждом чтении разбирается только дописанное с прошлого раза.
 class ClefReader {
     readonly Dictionary<string, long> off = new Dictionary<string, long>();   // файл -> с какого смещения читать дальше
-    readonly Dictionary<int, string> mode = new Dictionary<int, string>();    // pid -> orders|proxy
+    readonly Dictionary<int, string> mode = new Dictionary<int, string>();    // pid -> orders|full
 
-    // pids — работающие терминалы; orders важнее proxy
+    // pids — работающие терминалы; orders важнее full
     public string Read(string dir, System.Collections.Generic.ICollection<int> pids) {
         if (pids == null || pids.Count == 0) return null;
         try {
@@ -29,24 +29,24 @@ class ClefReader {
                     var rd = new StreamReader(new MemoryStream(buf, 0, end), Encoding.UTF8);
                     string line;
                     while ((line = rd.ReadLine()) != null) {
-                        int pipe;
-                        string m = Terminals.VatagaLine(line, out pipe);
-                        if (m != null && pipe > 0) {
-                            mode[pipe] = m;
+                        int pid;
+                        string m = Terminals.VatagaLine(line, out pid);
+                        if (m != null && pid > 0) {
+                            mode[pid] = m;
                         }
                     }
                     off[p] = o + end;
                 }
             }
         } catch { }
-        string proxy = null;
+        string full = null;
         foreach (int pid in pids) {
             string m;
             if (mode.TryGetValue(pid, out m)) {
                 if (m == "orders") return "orders";
-                proxy = m;
+                full = m;
             }
         }
-        return proxy;
+        return full;
     }
 }

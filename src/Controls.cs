@@ -101,10 +101,10 @@ class Toggle : Flat {
         Begin(g);
         var t = Ui.T;
         Rectangle rc = new Rectangle(0, 0, Width, Height);
-        Color on_ = on
+        Color track = on
             ? (hover ? t.AccentHover : t.Accent)
             : (hover ? Ui.Mix(t.Sub, t.Text, .08f) : t.Sub);
-        Ui.Box(g, rc, Height / 2, on_, on
+        Ui.Box(g, rc, Height / 2, track, on
                ? Color.Empty
                : Ui.Mix(t.Line, t.Muted, t.Dark ? .25f : .35f));
         int knob = Height - Ui.D(6);

@@ -25,14 +25,14 @@ class ExAddrs {
             cdn[host] = canon; cdnN[host] = taken; cfN.Remove(host); Forget(host); return;
         }
         cdn.Remove(host); cdnN.Remove(host);
-        int local = 0;
+        int cfCount = 0;
         if (ips != null) foreach (string ip in ips) {
             if (ip == null || Terminals.IsLoop(ip) || ip == "0.0.0.0" || ip == "::") continue;
-            if (Terminals.IsCdnIp(ip)) { local++; continue; }
+            if (Terminals.IsCdnIp(ip)) { cfCount++; continue; }
             var r = new Rec(); r.Ex = ex; r.Host = host; r.Seen = now;
             byIp[ip] = r;
         }
-        if (local > 0) cfN[host] = local; else cfN.Remove(host);
+        if (cfCount > 0) cfN[host] = cfCount; else cfN.Remove(host);
     }
     public Dictionary<string, string> Hosts() {
         var d = new Dictionary<string, string>();

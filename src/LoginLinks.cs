@@ -27,8 +27,8 @@ internal static class LoginLinks
     {
         if (url == null) return "нет ссылки";
         // Everything from the first '?' on is dropped, so the app id never reaches the log.
-        string qq = url.Split('?')[0];
+        string noQuery = url.Split('?')[0];
         Match m = Regex.Match(url, @"[?&]m=(google|email)(&|\z)");
-        return qq + (m.Success ? ", способ " + m.Groups[1].Value : ", без способа");
+        return noQuery + (m.Success ? ", способ " + m.Groups[1].Value : ", без способа");
     }
 }

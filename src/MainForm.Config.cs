@@ -330,7 +330,7 @@ internal partial class MainForm : Form, IMessageFilter {
             // Json.Get returns for it.
             foreach (string k in new[] { "cfg", "acl", "acl_name", "entries", "exits", "me", "udp" }) info[k] = Json.Get(r.Json, k);
             baseInfo = info; me = info["me"];
-            ReportAllowed(r.Json);
+            ApplyReportGate(r.Json);
             Store.SaveBase(info);
             // A successful 200 clears every access-ended and trial state left by an earlier 403.
             cfgError = null; accessEnded = accessBlocked = false; accessCode = accessText = null; trialText = null; trialSt = TrialRules.On(TrialEvent.Config200, trialSt);
@@ -514,9 +514,9 @@ internal partial class MainForm : Form, IMessageFilter {
     // Telegram — ссылка из ответа; Google и почта — страница сайта
     private void OpenLogin(string mode) {
         if (mode == "tg") { OpenUrl(loginLink); return; }
-        string url2 = LoginLinks.Site(loginSite, mode, L.En);
-        Log.W("вход: страница сайта — " + LoginLinks.Describe(url2));
-        OpenUrl(url2);
+        string url = LoginLinks.Site(loginSite, mode, L.En);
+        Log.W("вход: страница сайта — " + LoginLinks.Describe(url));
+        OpenUrl(url);
     }
 
     private void StartLogin(string mode) {

@@ -209,12 +209,12 @@ internal partial class MainForm {
     private void ConsentText() {
         if (lfConsentText == null || lfConsentPdText == null) return;
         string[] links = lfConsentLinks ?? EmailAuth.ConsentLinks(null, L.En);
-        var L2 = new string[links.Length];            // ссылки на языке интерфейса
+        var langLinks = new string[links.Length];            // ссылки на языке интерфейса
         // Both consent labels share the same converted link set; each template picks from it by
         // placeholder number.
-        for (int i = 0; i < links.Length; i++) L2[i] = TrialRules.ForLang(links[i], L.En);
-        SetConsentLinks(lfConsentText, L.T("lf_consent"), L2);
-        SetConsentLinks(lfConsentPdText, L.T("lf_consent_pd"), L2);
+        for (int i = 0; i < links.Length; i++) langLinks[i] = TrialRules.ForLang(links[i], L.En);
+        SetConsentLinks(lfConsentText, L.T("lf_consent"), langLinks);
+        SetConsentLinks(lfConsentPdText, L.T("lf_consent_pd"), langLinks);
         int w = D(366);
         lfConsentH = ConsentH(lfConsentText, w);
         lfConsentPdH = ConsentH(lfConsentPdText, w);
@@ -647,7 +647,7 @@ internal partial class MainForm {
     }
 
     // Разрешение отчёта о качестве по конфигурации; сообщение — в журнал.
-    private void ReportAllowed(object cfgJson) {
+    private void ApplyReportGate(object cfgJson) {
         string msg = reportGate.Apply(cfgJson);
         if (msg != null) Log.W(msg);
     }

@@ -98,11 +98,11 @@ internal partial class MainForm : Form, IMessageFilter
         // When the route is off the measurement is of the proxy itself, so a success is stored as
         // -2 ("no meaningful route") and is kept out of the hour summary and the route tile;
         // failures still keep -1.
-        long hoursMs = (proxy && r >= 0) ? -2 : r;
+        long histRoute = (proxy && r >= 0) ? -2 : r;
         if (!proxy) hour.AddCycle(DateTime.UtcNow, r, d, warm.FailOk(DateTime.UtcNow, false));
-        hist.Add(new Sample { T = now, Route = hoursMs, Direct = d });
+        hist.Add(new Sample { T = now, Route = histRoute, Direct = d });
         hist.RemoveAll(delegate (Sample s) { return (now - s.T).TotalMinutes > 10.5; });
-        lastRoute = hoursMs; lastDirect = d;
+        lastRoute = histRoute; lastDirect = d;
         ResumeRetryTick(r, d);
         bool ud = ad.Udp;
         // In UDP mode fallback is considered whenever the route is on and configured; in TCP mode

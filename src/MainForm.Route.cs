@@ -398,13 +398,13 @@ internal partial class MainForm : Form, IMessageFilter
    private void SyncProbe(string why)
    {
       if (!ad.Active) { StopProbe(); return; }
-      string text, outInfo, outExtra;
+      string text, aclText, aclName;
       try
       {
          // A probe port is kept while it is still valid next to the user's port; otherwise a new
          // free one is taken.
          if (probePort == 0 || !Route.ProbePortOk(probePort, st.Port)) probePort = Route.FreePort(st.Port);
-         text = BuildCfg(probePort, false, 0, out outInfo, out outExtra);
+         text = BuildCfg(probePort, false, 0, out aclText, out aclName);
       }
       catch (Exception e) { Log.W("проба: настройки не собраны: " + e.Message); return; }
       // The file is rewritten only when its text changed. A rewrite restarts a running probe and

@@ -138,8 +138,8 @@ internal partial class MainForm : Form, IMessageFilter {
             }
         }
         // на главном «Выключить» при подходящей подсказке = «отложить, потом напомню»
-        Action onDo = UdpRowRules.OffIsLater(on, from, udpHint != null) ? delegate { HintLater("«Выключить» на главном экране"); } : (Action)null;
-        UdpRowRules.LaterThenApply(onDo, delegate { SetUdpMode(on, from); });
+        Action later = UdpRowRules.OffIsLater(on, from, udpHint != null) ? delegate { HintLater("«Выключить» на главном экране"); } : (Action)null;
+        UdpRowRules.LaterThenApply(later, delegate { SetUdpMode(on, from); });
         RefreshUdpRow();
     }
     // подсказки UDP разобраны на сервере — клиент берёт готовый ответ notices

@@ -98,17 +98,17 @@ partial class MainForm {
         // Forget may clear stored state for conditions that are gone. Its result, together with
         // any toast mark, decides whether settings are saved once at the end.
         bool save = VpnWarn.Forget(st, wc, now, ref warnGone);
-        bool hold = baseInfo != null || route.Running;   // ключ от сервера уже есть или маршрут работает
+        bool keyOrRoute = baseInfo != null || route.Running;   // ключ от сервера уже есть или маршрут работает
         // A warning is only picked while the route is switched on and either a server key exists
         // or the route is running. Otherwise wc is still reported in the log signature as absent
         // for that reason.
-        WarnCond pick = VpnWarn.Pick(wc, st.RouteOn && hold);
+        WarnCond pick = VpnWarn.Pick(wc, st.RouteOn && keyOrRoute);
         if (pick != null) pick.TermsFull = pick.Kind == "proxy" && VpnWarn.AllFull(terms);
         string prev = VpnWarn.PrevKey(pick);
         // A notification is considered only when the picked condition changes and the banner is
         // not the green "proxy is fine" one.
         string why; bool toast = prev != warnPrevKey && pick != null && !pick.ProxyOk;   // своя зелёная плашка уведомления не даёт
-        // The hold check is only evaluated when a toast is a candidate; the log text describes it
+        // The keyOrRoute check is only evaluated when a toast is a candidate; the log text describes it
         // as the first 20 seconds after launch.
         bool held = toast && VpnWarn.ToastHeld(warnStart, now);
         // The lag check runs only when the toast is not already held, so at most one of the two
@@ -128,7 +128,7 @@ partial class MainForm {
         string sig = pick != null ? "есть — " + pick.Key + (pick.Bad ? " (мимо VPN не идём)" : "")
             + (pick.ProxyOk ? " (зелёная: терминалы идут через DalroTec)" : "")
             + (VpnWarn.Collapsed(st, pick, now) ? ", свёрнута" : "")
-            : wc != null ? "нет (" + (hold ? "маршрут выключен" : "нет ключа") + "; есть " + wc.Key + ")"
+            : wc != null ? "нет (" + (keyOrRoute ? "маршрут выключен" : "нет ключа") + "; есть " + wc.Key + ")"
             : "нет (VPN и чужого системного прокси нет)";
         if (sig != warnSig) { warnSig = sig; Log.W("плашка VPN/прокси: " + sig); }
         // Clearing warnPrevKey for a delayed notification makes prev differ again on the next

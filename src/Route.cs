@@ -472,7 +472,7 @@ internal class Route
                     string head = Head(s);
                     if (!Regex.IsMatch(head, @"\AHTTP/1\.[01] 200\b"))
                     {
-                        err = "прокси ответил: " + First(head);
+                        err = "прокси ответил: " + FirstLine(head);
                         kind = "proxy";
                         return -1;
                     }
@@ -489,7 +489,7 @@ internal class Route
                     long ms = sw.ElapsedMilliseconds;
                     if (!Regex.IsMatch(head, @"\AHTTP/1\.[01] 200\b"))
                     {
-                        err = "Binance ответил: " + First(head);
+                        err = "Binance ответил: " + FirstLine(head);
                         kind = "http";
                         return -1;
                     }
@@ -531,7 +531,7 @@ internal class Route
         return sb.ToString();
     }
 
-    static string First(string head)
+    static string FirstLine(string head)
     {
         int i = head.IndexOf('\r');
         string f = i < 0 ? head : head.Substring(0, i);

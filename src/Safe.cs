@@ -503,8 +503,8 @@ static class Safe
     public static bool NoticeText(string s, int max)
     {
         if (s == null || s.Length == 0 || s.Length > max || s.Trim().Length == 0) return false;
-        bool sym = false;
-        int scanned = 0, pending = 0;
+        bool hasLetter = false;
+        int marks = 0, markRun = 0;
         for (int i = 0; i < s.Length; i++)
         {
             char c = s[i];
@@ -523,7 +523,7 @@ static class Safe
             // ZWJ resets the mark run so joined emoji sequences are not counted as stacked marks.
             // It is skipped before BadCodePoint, which would otherwise reject it as a Format
             // character.
-            if (cp == 8205 /* U+200D ZWJ */) { pending = 0; continue; }
+            if (cp == 8205 /* U+200D ZWJ */) { markRun = 0; continue; }
 
             if (BadCodePoint(cp, cat)) return false;
             if (cat == UnicodeCategory.NonSpacingMark || cat == UnicodeCategory.EnclosingMark)
@@ -532,15 +532,15 @@ static class Safe
                 // string. The && short-circuits, so the total only grows while the run limit
                 // holds. With 3 marks per base character, the third base's third mark brings the
                 // total to 9 and fails the text.
-                if (++pending <= NoticeMarksRun && ++scanned <= NoticeMarksMax) continue;
+                if (++markRun <= NoticeMarksRun && ++marks <= NoticeMarksMax) continue;
                 return false;
             }
-            pending = 0;
-            if (IsLetterOrDigit(cp, cat)) sym = true;
+            markRun = 0;
+            if (IsLetterOrDigit(cp, cat)) hasLetter = true;
         }
         // The text must contain at least one real letter or digit, so strings of only marks,
         // punctuation or Hangul fillers are refused.
-        return sym;
+        return hasLetter;
     }
 
     static bool BadCodePoint(int cp, UnicodeCategory cat)

@@ -460,7 +460,7 @@ static class Terminals {
             IntPtr list;
             if (DnsQuery(host, type, 16, IntPtr.Zero, out list, IntPtr.Zero) != 0 || list == IntPtr.Zero) continue;
             try {
-                int data = 2 * IntPtr.Size + 16;
+                int dataOff = 2 * IntPtr.Size + 16;
                 for (IntPtr rec = list; rec != IntPtr.Zero; rec = Marshal.ReadIntPtr(rec)) {
                     int rtype = Marshal.ReadInt16(rec, 2 * IntPtr.Size) & 0xFFFF;
                     IntPtr name = Marshal.ReadIntPtr(rec, IntPtr.Size);
@@ -468,13 +468,13 @@ static class Terminals {
                     // Learn as well as the addresses.
                     if (name != IntPtr.Zero) names.Add(Marshal.PtrToStringUni(name));
                     if (rtype == 1) {
-                        addrs.Add(Ip4(Marshal.ReadInt32(rec, data)));
+                        addrs.Add(Ip4(Marshal.ReadInt32(rec, dataOff)));
                     } else if (rtype == 28) {
                         byte[] a6 = new byte[16];
-                        Marshal.Copy(IntPtr.Add(rec, data), a6, 0, 16);
+                        Marshal.Copy(IntPtr.Add(rec, dataOff), a6, 0, 16);
                         addrs.Add(Ip6(a6, 0));
                     } else if (rtype == 5) {
-                        IntPtr cname = Marshal.ReadIntPtr(rec, data);
+                        IntPtr cname = Marshal.ReadIntPtr(rec, dataOff);
                         if (cname != IntPtr.Zero) names.Add(Marshal.PtrToStringUni(cname));
                     }
                 }

@@ -202,7 +202,7 @@ internal static class VpnWarn
 
     public static string ReadSysProxy(int port) { return ReadSysProxy(new[] { port }); }
 
-    public static string ReadSysProxy(int[] port)
+    public static string ReadSysProxy(int[] ports)
     {
         try
         {
@@ -212,7 +212,7 @@ internal static class VpnWarn
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", false))
             {
                 if (k == null) return null;
-                return ForeignProxy(k.GetValue("ProxyEnable"), k.GetValue("ProxyServer"), k.GetValue("AutoConfigURL"), PacFlag(dcs), port);
+                return ForeignProxy(k.GetValue("ProxyEnable"), k.GetValue("ProxyServer"), k.GetValue("AutoConfigURL"), PacFlag(dcs), ports);
             }
         }
         catch (Exception) { return null; }

@@ -26,7 +26,7 @@ static class Engine
     static int cur = -1;
     static IPAddress bindIp;
     static bool bypassAll;
-    static readonly List<string> byRules = new List<string>(), pxRules = new List<string>();
+    static readonly List<string> bypassRules = new List<string>(), proxyRules = new List<string>();
     static readonly object lk = new object();
 
     static void Say(string level, string msg)
@@ -59,9 +59,8 @@ static class Engine
         }
         foreach (TcpListener l in ls)
         {
-            TcpListener ll = l;
             new Thread(delegate () {
-                for (;;) { TcpClient c = ll.AcceptTcpClient(); new Thread(delegate () { Serve(c); }) { IsBackground = true }.Start(); }
+                for (;;) { TcpClient c = l.AcceptTcpClient(); new Thread(delegate () { Serve(c); }) { IsBackground = true }.Start(); }
             }).Start();
         }
         return 0;
@@ -86,7 +85,7 @@ static class Engine
             if (t == "" || t.StartsWith("#")) continue;
             if (t == "[bypass_all]") bypassAll = true;
             else if (t == "[proxy_all]" || t == "[accept_all]") bypassAll = false;
-            else if (t.StartsWith("[")) into = t == "[bypass_list]" ? byRules : t == "[proxy_list]" ? pxRules : null;
+            else if (t.StartsWith("[")) into = t == "[bypass_list]" ? bypassRules : t == "[proxy_list]" ? proxyRules : null;
             else if (into != null) into.Add(t);
         }
     }
@@ -97,7 +96,7 @@ static class Engine
             listen.Add(new IPEndPoint(IPAddress.Parse(S(l, "listen")), int.Parse(S(l, "listen_port"))));
         var outs = new Dictionary<string, object>();
         foreach (object o in Arr(cfg["outbounds"])) outs[S(o, "tag")] = o;
-        object route = ((Dictionary<string, object>)cfg)["route"];
+        object route = cfg["route"];
         string final = S(route, "final");
         object fin = outs[final];
         var tags = S(fin, "type") == "urltest" ? Arr(((Dictionary<string, object>)fin)["outbounds"]) : new object[] { final };
@@ -113,7 +112,7 @@ static class Engine
         {
             if (S(r, "outbound") != "direct") continue;
             foreach (string k in new[] { "domain_regex", "ip_cidr" })
-                if (((Dictionary<string, object>)r).ContainsKey(k)) foreach (object v in Arr(((Dictionary<string, object>)r)[k])) byRules.Add((string)v);
+                if (((Dictionary<string, object>)r).ContainsKey(k)) foreach (object v in Arr(((Dictionary<string, object>)r)[k])) bypassRules.Add((string)v);
         }
     }
 
@@ -140,8 +139,8 @@ static class Engine
 
     static bool Direct(string host)
     {
-        if (Hit(byRules, host)) return true;
-        return !Hit(pxRules, host) && bypassAll;
+        if (Hit(bypassRules, host)) return true;
+        return !Hit(proxyRules, host) && bypassAll;
     }
 
     static string ReadHead(Stream s)
@@ -193,7 +192,7 @@ static class Engine
                 return;
             }
             byte[] reply = Encoding.GetEncoding(28591).GetBytes(connect ? "HTTP/1.1 200 Connection established\r\n\r\n" : head);
-            (connect ? (Stream)s : up).Write(reply, 0, reply.Length);
+            (connect ? s : up).Write(reply, 0, reply.Length);
             Stream a = up;
             new Thread(delegate () { Copy(a, s, c, a); }) { IsBackground = true }.Start();
             Copy(s, up, c, up);
@@ -233,7 +232,7 @@ static class Engine
             Up u = ups[i];
             try
             {
-                Stream st = u.Udp ? (Stream)new Hy2(u, host, port) : Ss(u, host, port);
+                Stream st = u.Udp ? new Hy2(u, host, port) : Ss(u, host, port);
                 lock (lk)
                     if (cur != i)
                     {
@@ -276,7 +275,7 @@ static class Engine
         public Hy2(Up up, string host, int port)
         {
             u = bindIp != null ? new UdpClient(new IPEndPoint(bindIp, 0)) : new UdpClient();
-            u.Connect(Dial0(up.Host), up.Port);
+            u.Connect(Ipv4Of(up.Host), up.Port);
             Send((byte)'O', Encoding.UTF8.GetBytes(up.Pass + "\n" + host + ":" + port));
             u.Client.ReceiveTimeout = 5000;
             IPEndPoint ep = null;
@@ -287,7 +286,7 @@ static class Engine
             u.Client.ReceiveTimeout = 0;
         }
 
-        static IPAddress Dial0(string host)
+        static IPAddress Ipv4Of(string host)
         {
             foreach (IPAddress a in Dns.GetHostAddresses(host)) if (a.AddressFamily == AddressFamily.InterNetwork) return a;
             throw new IOException("no IPv4 address for " + host);

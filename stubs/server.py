@@ -192,7 +192,7 @@ def email_api(path, b, dev):
             return 400, {"error": "пароль короче 8 знаков или пароли не совпадают", "code": "bad_password"}
         if acc:
             return 409, {"error": "адрес уже зарегистрирован", "code": "exists"}
-        acc = new_account(email, "email", b["password"])
+        new_account(email, "email", b["password"])
         return send_code(email, "регистрация", True)
     if path == "/api/app/login/email":
         if not acc or acc["pw"] != pw_hash(str(b.get("password") or "")):
@@ -231,7 +231,7 @@ def email_api(path, b, dev):
         return 200, {"sent": True, "email": t["acc"]["key"], "resend_in": RESEND_SEC}
     if email not in codes:
         return 410, {"error": "нечего подтверждать"}
-    code, body = send_code(email, "повтор", False)
+    code, _ = send_code(email, "повтор", False)
     return code, {"sent": True, "email": email, "resend_in": RESEND_SEC}
 
 
