@@ -618,7 +618,7 @@ internal static class CheckLogic {
         if (string.IsNullOrEmpty(text) || w <= 0) return min;
         // The height is never below min and includes 4 pixels of padding. An empty text or
         // non-positive width returns min directly.
-        return Math.Max(min, (int)Math.Ceiling((double)(Ui.Measure(text, f, w).Height / Ui.K)) + 4);
+        return Math.Max(min, (int)Math.Ceiling(Ui.Measure(text, f, w).Height / Ui.K) + 4);
     }
     public static SumBox SumPlaces(int hh, int th) {
         // extra is the growth over the base heights 42 and 36. For example, hh 60 and th 36 give

@@ -449,7 +449,7 @@ internal partial class MainForm {
         int seq = lfSeq;                                                // на часы: см. LoginFormReset
         ThreadPool.QueueUserWorkItem(delegate {
             var r = EmailAuth.SendClear(path, body, null, email);
-            Post((MethodInvoker)delegate { LfDone(seq, r, email, reg ? "register" : "login"); });
+            Post(delegate { LfDone(seq, r, email, reg ? "register" : "login"); });
         });
     }
 
@@ -471,7 +471,7 @@ internal partial class MainForm {
         int seq = lfSeq;                                                // на часы: см. LoginFormReset
         ThreadPool.QueueUserWorkItem(delegate {
             var r = EmailAuth.SendClear(path, body, null, em);
-            Post((MethodInvoker)delegate { LfDone(seq, r, em, "code"); });
+            Post(delegate { LfDone(seq, r, em, "code"); });
         });
     }
 
@@ -498,7 +498,7 @@ internal partial class MainForm {
         int seq = lfSeq;                                                // на часы: см. LoginFormReset
         ThreadPool.QueueUserWorkItem(delegate {
             var r = EmailAuth.SendClear(EmailAuth.ResendPath, body, null, em);
-            Post((MethodInvoker)delegate { LfDone(seq, r, em, "resend"); });
+            Post(delegate { LfDone(seq, r, em, "resend"); });
         });
     }
 

@@ -120,8 +120,7 @@ internal partial class MainForm : Form, IMessageFilter
       {
          // the corner button takes its width from the bar, the rest is padding
          int tw = (noticeBtn.Visible ? D(IW) - noticeBtn.Width - D(9) : D(IW)) - D(26);
-         Size tsz = Ui.Measure(noticeText.Text, noticeText.Font, Math.Max(D(80), tw));
-         int th = tsz.Height;
+         int th = Ui.Measure(noticeText.Text, noticeText.Font, Math.Max(D(80), tw)).Height;
          bool cons = noticeConsentRow;
          TrialRowBox tr = cons ? TrialRowLayout(noticeConsentText, noticeTerms, tw, th) : null;
          notice.SetBounds(D(16), y, D(IW), cons ? tr.H : NoticeRowH(th));

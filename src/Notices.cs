@@ -43,8 +43,7 @@ class NoticeState {
         var s = new NoticeState();
         try {
             if (!File.Exists(path)) return s;
-            object root = Json.Parse(File.ReadAllText(path, Encoding.UTF8));
-            var o = Json.Obj(root);
+            var o = Json.Obj(Json.Parse(File.ReadAllText(path, Encoding.UTF8)));
             if (o == null) throw new FormatException("не объект");
             long t;
             var kinds = Json.Obj(Json.Get(o, "kinds"));

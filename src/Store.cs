@@ -42,8 +42,7 @@ static class Store
     /// </summary>
     public static void SaveToken(string t)
     {
-        byte[] dec = Encoding.UTF8.GetBytes(t);
-        byte[] enc = ProtectedData.Protect(dec, Entropy, DataProtectionScope.CurrentUser);
+        byte[] enc = ProtectedData.Protect(Encoding.UTF8.GetBytes(t), Entropy, DataProtectionScope.CurrentUser);
         // Written to .tmp first so a failed write leaves the existing file untouched.
         string p = TokenPath + ".tmp";
         File.WriteAllBytes(p, enc);

@@ -36,7 +36,7 @@ internal class TermInfo {
     /// MemberwiseClone is shallow: strings and the enum are shared, which is harmless since neither
     /// can be changed in place.
     /// </summary>
-    public TermInfo Copy() { TermInfo c = (TermInfo)this.MemberwiseClone(); return c; }
+    public TermInfo Copy() { return (TermInfo)MemberwiseClone(); }
     /// <summary>
     /// A null LogMode drops the whole journal part from the text.
     /// </summary>

@@ -68,7 +68,7 @@ class TermStrip : Flat {
       if (r.Sub != null) {
         // The subtitle starts 4 px above the end of the 24 px title band.
         int sy = y + rh - Ui.D(4), sh = Ui.D(18), link = 0;
-        if (r.Link != null) { Size sz2 = Ui.Measure(r.Link, fL); link = sz2.Width; Color c = hoverRow == i ? t.AccentHover : t.Accent;
+        if (r.Link != null) { link = Ui.Measure(r.Link, fL).Width; Color c = hoverRow == i ? t.AccentHover : t.Accent;
           Ui.Txt(g, r.Link, fL, new Rectangle(Width - Ui.D(16) - link, sy, link + 2, sh), c, TextFormatFlags.VerticalCenter);
           if (hoverRow == i) using (Pen up = new Pen(c)) g.DrawLine(up, Width - Ui.D(16) - link, sy + sh - Ui.D(2), Width - Ui.D(16), sy + sh - Ui.D(2)); link += Ui.D(12); }
         if (r.Sub2)
