@@ -48,7 +48,7 @@ class Graph : Flat {
     Func<long, float> Y = delegate(long v) { return plot.Bottom - (float)((double)Math.Min(v, top) / top * plot.Height); };
     // Direct is drawn first so the route line paints over it.
     using (Pen pd = new Pen(t.Muted, Math.Max(1.5f, Ui.K * 1.5f))) { pd.DashPattern = new[] { 2f, 2f }; Series(g, pd, X, Y, false, from); }
-    using (Pen pd = new Pen(t.Accent, Math.Max(2f, Ui.K * 2.2f))) { pd.LineJoin = System.Drawing.Drawing2D.LineJoin.Round; Series(g, pd, X, Y, true, from); }
+    using (Pen pr = new Pen(t.Accent, Math.Max(2f, Ui.K * 2.2f))) { pr.LineJoin = System.Drawing.Drawing2D.LineJoin.Round; Series(g, pr, X, Y, true, from); }
     // Lost pings are marked only from Route == -1; a lost direct value just breaks its line.
     using (Pen pk = new Pen(t.Bad, Math.Max(2f, Ui.K * 2f))) foreach (Sample s in Data) if (s.Route == -1 && s.T >= from) { float x = X(s.T); g.DrawLine(pk, x, plot.Bottom - Ui.D(6), x, plot.Bottom); }
   }

@@ -49,7 +49,7 @@ static class Safe
     public const long NoticeEveryMin = 86400;        // 1 сутки
     public const long NoticeEveryMax = 2592000;      // 30 дней
     public const long NoticeEveryDefault = 604800;   // неделя
-    public const int NoticesScan = 10;               // элементов, не кивков
+    public const int NoticesScan = 10;               // элементов, не оповещений
     public const int NoticesWhyMax = 5;              // отброшенных подробно
     public const int NoticeMarksRun = 3;             // меток подряд
     public const int NoticeMarksMax = 8;             // меток всего
@@ -405,7 +405,7 @@ static class Safe
             return r;
         }
 
-        // Просмотр ограничен числом элементов, а не найденных кивков.
+        // Просмотр ограничен числом элементов, а не найденных оповещений.
         int unparseable = 0;
         // Three limits hold: at most NoticesScan items are examined, at most NoticesMax notices
         // are kept, and the loop stops early once NoticesMax is reached.
