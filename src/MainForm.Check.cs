@@ -264,16 +264,11 @@ partial class MainForm : Form, IMessageFilter {
     // Запущенные сетевые программы из CheckLogic.AppNames, кроме своих sslocal и sing-box.
     static List<string> NetApps(int[] own) {
         var res = new List<string>();
-        Process[] ps;
-        try { ps = Process.GetProcesses(); } catch (Exception) { return res; }
-        foreach (Process p in ps) {
-            try {
-                string n = p.ProcessName;
-                if (Array.IndexOf(CheckLogic.AppNames, n.ToLowerInvariant()) < 0 || Array.IndexOf(own, p.Id) >= 0) continue;
-                if (CheckLogic.OwnHelper(Route.ProcPath(p.Id), Opt.DataDir, Opt.ExeDir)) continue;
-                if (!res.Exists(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase))) res.Add(n);
-            } catch (Exception) { }
-            finally { p.Dispose(); }
+        foreach (KeyValuePair<int, string> p in Terminals.ProcNames()) {
+            string n = p.Value;
+            if (Array.IndexOf(CheckLogic.AppNames, n.ToLowerInvariant()) < 0 || Array.IndexOf(own, p.Key) >= 0) continue;
+            if (CheckLogic.OwnHelper(Route.ProcPath(p.Key), Opt.DataDir, Opt.ExeDir)) continue;
+            if (!res.Exists(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase))) res.Add(n);
         }
         return res;
     }
