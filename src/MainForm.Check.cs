@@ -203,7 +203,7 @@ partial class MainForm : Form, IMessageFilter {
         }
         else if (fix == "setup") { OpenUrl(Terminals.SetupUrl(null)); return; }
         else if (fix == "vpn_help") { OpenUrl(Terminals.SetupUrl("vpn")); return; }
-        else if (fix == "login") { ShowView("login"); return; }
+        else if (fix == "login") { ShowView(token != null ? "main" : "login"); return; }
         else if (fix == "renew") { OpenTg(renewUrl); nextConfig = now.AddMinutes(2); return; }
         checkNote = new Msg("c_fixing");
         RefreshCheck();

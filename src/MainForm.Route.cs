@@ -344,7 +344,7 @@ internal partial class MainForm : Form, IMessageFilter
 
    private void ToggleRoute()
    {
-      if (baseInfo == null) { ShowView("login"); return; }
+      if (baseInfo == null) { ShowView(token != null ? "main" : "login"); return; }
       // A manual toggle always ends the automatic direct mode before flipping the route.
       LeaveAutoDirect("маршрут выключен кнопкой");
       st.RouteOn = !st.RouteOn;

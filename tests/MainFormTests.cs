@@ -197,6 +197,21 @@ public class MainFormTests : WindowTest, IDisposable
         Assert.Contains(Log.Tail(30), l => l.Contains("перезапуск по кнопке"));
     }
 
+    // A signed-in account without a key yet (403, no trial): the power button keeps the main view with the
+    // trial row, not a sign-in screen that drops every sign-in while the token is held.
+    [Fact]
+    public void PowerButtonOfANewAccountKeepsTheMainViewThenTheTrialStartsTheRoute()
+    {
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"auto_start\": false, \"auto_update\": false, \"port\": " + RouteTests.Free() + "}");
+        Store.SaveToken(Account("new@example.org"));
+        Open();
+        Until(() => NoticeText == L.T("n_no_trial"), "плашка пробы");
+        Click(Field<Hero>("hero").Power);
+        Assert.Equal("main", View);
+        Click("notice_btn");
+        Until(() => Field<Route>("route").Running, "маршрут после пробы");
+    }
+
     [Fact]
     public void ClosingTheWindowKeepsTheProgramInTheTray()
     {
